@@ -9,7 +9,7 @@ namespace JALREREN.Electron.Wrapper.BacnetDiscovery
     /// </summary>
     public static class BACnetData
     {
-        public static List<Device> Devices;
+        public static List<BacnetDevice> Devices;
         public static int DeviceIndex = 0;
         public static uint PacketRetryCount = 0;
     }

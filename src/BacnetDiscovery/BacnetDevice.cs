@@ -1,9 +1,7 @@
-using BACnet;
-using static JALREREN.Electron.Wrapper.ChangeCommunicationType.ChangeOverIpPortType;
 
 namespace JALREREN.Electron.Wrapper.BacnetDiscovery
 {
-    class BacnetDevice
+    public class BacnetDevice
     {
         public int VendorIdentifier { get; set; }
         public string ObjectName { get; set; }

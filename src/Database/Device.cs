@@ -155,8 +155,11 @@ WHERE devices.ID = @ID
                     Timeout = resultList[0].Timeout;
                     BridgeDevice = resultList[0].BridgeDevice;
                     // Forces the bridge ID to match the device's BridgeID, or 0 when there is
-                    // none.
-                    BridgeDevice.ID = BridgeID ?? default(int);
+                    // none. A device without a bridge row has no bridge object.
+                    if (BridgeDevice != null)
+                    {
+                        BridgeDevice.ID = BridgeID ?? default(int);
+                    }
 
                     if(ConnectionID != null)
                     {

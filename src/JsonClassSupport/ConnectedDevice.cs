@@ -1,4 +1,3 @@
-using JALREREN.Core.Modbus.DeviceConnection.Connection;
 
 namespace JALREREN.Electron.Wrapper.JsonClassSupport
 {

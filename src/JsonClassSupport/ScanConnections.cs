@@ -110,12 +110,12 @@ namespace JALREREN.Electron.Wrapper.JsonClassSupport
     /// </summary>
     public abstract class ModbusConnectStatus
     {
-        public int FoundedDevices { get; set; }
+        public int? FoundedDevices { get; set; }
         public int Progress { get; set; }
         public ModbusConnectStatusEnum Status { get; set; }
         public ModbusConnectTypeEnum ConnectionType { get; set; }
-        public int Address { get; set; }
-        public int ConnectionId { get; set; }
+        public int? Address { get; set; }
+        public int? ConnectionId { get; set; }
     }
 
     /// <summary>
@@ -139,9 +139,9 @@ namespace JALREREN.Electron.Wrapper.JsonClassSupport
     public class ModbusConnectStatusRTU : ModbusConnectStatus
     {
         public string Port { get; set; }
-        public int BaudRate { get; set; }
+        public int? BaudRate { get; set; }
         public string Parity { get; set; }
-        public int StopBits { get; set; }
+        public int? StopBits { get; set; }
 
         public ModbusConnectStatusRTU()
         {

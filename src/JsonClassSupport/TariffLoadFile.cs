@@ -1,7 +1,5 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using JALREREN.Core.Modbus.ModbusSupport;
-using static JALREREN.Core.Modbus.ModbusSupport.ModbusObject;
 
 namespace JALREREN.Electron.Wrapper.JsonClassSupport
 {

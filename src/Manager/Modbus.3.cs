@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using JALREREN.Electron.Wrapper.JsonClassSupport;
-using static JALREREN.Electron.Wrapper.Device;
 using static JALREREN.Electron.Wrapper.DeviceParameters;
 
 namespace JALREREN.Electron.Wrapper.Manager

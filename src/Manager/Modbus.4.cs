@@ -1,4 +1,3 @@
-using Chaos.NaCl;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NModbus;
@@ -24,7 +23,7 @@ namespace JALREREN.Electron.Wrapper.Manager
         {
             var data = parsedJson.ToObject<ModbusDeviceRequest>();
 
-            int instanceId = data.device_id;
+            string instanceId = data.device_id;
             Constants.Endianness endi = Utils.GetCurrentEndianness(data.device_endianness);
             uint slaveId = Convert.ToUInt32(data.device_address);
 
@@ -421,7 +420,7 @@ namespace JALREREN.Electron.Wrapper.Manager
         {
             var data = parsedJson.ToObject<ModbusDeviceRequest>();
 
-            int instanceId = data.device_id;
+            string instanceId = data.device_id;
             Constants.Endianness endi = Utils.GetCurrentEndianness(data.device_endianness);
             uint slaveId = Convert.ToUInt32(data.device_address);
 

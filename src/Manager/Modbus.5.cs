@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using JALREREN.Electron.Wrapper.JsonClassSupport;
 using JALREREN.Electron.Wrapper.ModbusConnection;
 using static JALREREN.Electron.Wrapper.Constants;
 
@@ -352,6 +355,41 @@ namespace JALREREN.Electron.Wrapper.Manager
                 IsInAutoConnection = false;
                 return;
             }
+        }
+        private System.Threading.Thread AutoConnection_Thread { get; set; }
+
+        /// <summary>
+        /// Starts the auto-discovery on its own thread; when it ends, the connection keeps the
+        /// address range of what was found.
+        /// </summary>
+        internal void ModbusAutoConnect(ref QueryCallback result, JObject parsedJson)
+        {
+            ModbusAutoConnect request = parsedJson.ToObject<ModbusAutoConnect>();
+            DestroyConnection();
+            Connection.GetInstance().ConnectionStatus = ConnectionStatusEnum.Connecting;
+            IsInAutoConnection = true;
+            AutoConnection_Thread = new System.Threading.Thread(() =>
+            {
+                AutoDiscoveryProgress(request.port, request.isOptoprog, request.connectionType);
+                IsInAutoConnection = false;
+                ConDevice.FixAutoconnectAddressRange();
+                ConDevice.ConnectionStatus = ConDevice.ConnectedDevices.Any() ? ConnectionStatusEnum.Connected : ConnectionStatusEnum.Disconnected;
+            });
+            AutoConnection_Thread.Start();
+            ModbusAutoConnectStatus(ref result);
+        }
+
+        internal void ModbusAutoConnectStatus(ref QueryCallback result)
+        {
+            FoundDevice = ConDevice.ConnectedDevices.Count;
+            result.Success = JsonConvert.SerializeObject(new { IsInAutoConnection, AutoDiscoveryPhase, AutoDiscoveryPercentage, AutoReadAddress, AutoBaud, AutoParity, AutoStopBits, FoundDevice });
+        }
+
+        internal void ModbusAutoConnectStop(ref QueryCallback result)
+        {
+            IsInAutoConnection = false;
+            AutoConnection_Thread?.Join();
+            ModbusAutoConnectStatus(ref result);
         }
         #endregion Autoconnection
 

@@ -63,10 +63,10 @@ namespace JALREREN.Electron.Wrapper.Manager
                 {
                     this.FoundDevice = foundDevices;
                     this.WaitForResource();
-                    List<KeyValuePair<ConnectedDevice, Device>> deviceTables = new List<KeyValuePair<ConnectedDevice, Device>>();
+                    List<KeyValuePair<ConnectedDevice, JALREREN.Electron.Wrapper.Database.Device>> deviceTables = new List<KeyValuePair<ConnectedDevice, JALREREN.Electron.Wrapper.Database.Device>>();
                     if (isTcpConnection)
                     {
-                        List<Device> tcpDevices = new List<Device>();
+                        List<JALREREN.Electron.Wrapper.Database.Device> tcpDevices = new List<JALREREN.Electron.Wrapper.Database.Device>();
                         ModbusConnectTCP tcpConnectionParams = parsedJson.ToObject<ModbusConnectTCP>();
                         ModbusConnectStatusTCP modbusConnectStatus = new ModbusConnectStatusTCP()
                         {
@@ -135,7 +135,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                             // produced a new device.
                                             if (this.FoundDevice < foundDevices)
                                             {
-                                                tcpDevices.Add(new Device()
+                                                tcpDevices.Add(new JALREREN.Electron.Wrapper.Database.Device()
                                                 {
                                                     DeviceTypeID = DeviceTypeIDEnum.Bridged_UWP_Device,
                                                     BridgeID = null,
@@ -151,7 +151,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                                 // FoundModbusDevice having appended that entry in
                                                 // the same step. The database ID is copied onto it
                                                 // once the rows are inserted.
-                                                deviceTables.Add(new KeyValuePair<ConnectedDevice, Device>(Enumerable.Last(this.ConDevice.ConnectedDevices), Enumerable.Last(tcpDevices)));
+                                                deviceTables.Add(new KeyValuePair<ConnectedDevice, JALREREN.Electron.Wrapper.Database.Device>(Enumerable.Last(this.ConDevice.ConnectedDevices), Enumerable.Last(tcpDevices)));
                                             }
                                             this.FoundDevice = foundDevices;
                                         }
@@ -166,7 +166,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                             this.FoundModbusDevice(tcpConnectionParams.address, 0xb, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, ipConfig.GetLoppingIpAddress(), false);
                                             if (this.FoundDevice < foundDevices)
                                             {
-                                                tcpDevices.Add(new Device()
+                                                tcpDevices.Add(new JALREREN.Electron.Wrapper.Database.Device()
                                                 {
                                                     DeviceTypeID = DeviceTypeIDEnum.Generic_Meter,
                                                     BridgeID = null,
@@ -177,7 +177,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                                     StopBits = null,
                                                     Timeout = connectionParams.timeout
                                                 });
-                                                deviceTables.Add(new KeyValuePair<ConnectedDevice, Device>(Enumerable.Last(this.ConDevice.ConnectedDevices), Enumerable.Last(tcpDevices)));
+                                                deviceTables.Add(new KeyValuePair<ConnectedDevice, JALREREN.Electron.Wrapper.Database.Device>(Enumerable.Last(this.ConDevice.ConnectedDevices), Enumerable.Last(tcpDevices)));
                                             }
                                             this.FoundDevice = foundDevices;
                                         }
@@ -193,7 +193,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                 // LoopProgress is cast to int, so any fraction is dropped before
                                 // it is reported.
                                 modbusConnectStatus.Progress = (int)ipConfig.LoopProgress();
-                                modbusConnectStatus.Status = (this.AbortModbusConnect ? ModbusConnectStatusEnum.Aborting : ModbusConnectStatusEnum.Scanning);
+                                modbusConnectStatus.Status = (this.AbortModbusConnect ? ModbusConnectStatusEnum.ScanAborted : ModbusConnectStatusEnum.Scanning);
                                 result.Success = JsonConvert.SerializeObject(modbusConnectStatus);
                                 callback = this.ModbusConnectPayload;
                                 if (callback != null)
@@ -206,7 +206,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                             }
                         }
                         modbusConnectStatus.Progress = (int)ipConfig.LoopProgress();
-                        modbusConnectStatus.Status = (this.AbortModbusConnect ? ModbusConnectStatusEnum.Aborting : ModbusConnectStatusEnum.Completed);
+                        modbusConnectStatus.Status = (this.AbortModbusConnect ? ModbusConnectStatusEnum.ScanAborted : ModbusConnectStatusEnum.ScanCompleted);
                         result.Success = JsonConvert.SerializeObject(modbusConnectStatus);
                         // Only a scan that found at least one device replaces the temporary
                         // connections and stores the new rows. Rows are inserted first, so that
@@ -216,15 +216,15 @@ namespace JALREREN.Electron.Wrapper.Manager
                         {
                             ((ConnectionTCP)this.ConnectionData).IpAddressMin = modbusConnectStatus.MinIpAddress;
                             ((ConnectionTCP)this.ConnectionData).IpAddressMax = modbusConnectStatus.MaxIpAddress;
-                            Device.DeleteTempConnections();
-                            foreach (Device item in tcpDevices)
+                            JALREREN.Electron.Wrapper.Database.Device.DeleteTempConnections();
+                            foreach (JALREREN.Electron.Wrapper.Database.Device item in tcpDevices)
                             {
                                 // The connection ID is cleared before insert so that each row is
                                 // stored without a link to a connection.
                                 item.ConnectionID = null;
                                 item.InsertDevice();
                             }
-                            foreach (KeyValuePair<ConnectedDevice, Device> device in deviceTables)
+                            foreach (KeyValuePair<ConnectedDevice, JALREREN.Electron.Wrapper.Database.Device> device in deviceTables)
                             {
                                 device.Key.DatabaseId = device.Value.ID;
                             }
@@ -334,8 +334,8 @@ namespace JALREREN.Electron.Wrapper.Manager
             this.ModbusConnectPayload = payload;
             ModbusTCPCheckData modbusParams = parsedRequest.ToObject<ModbusTCPCheckData>();
             List<DeviceConnectionParameters> recoveryConnectionParams = new List<DeviceConnectionParameters>();
-            List<Device> tcpDevices = new List<Device>();
-            List<KeyValuePair<ConnectedDevice, Device>> deviceTables = new List<KeyValuePair<ConnectedDevice, Device>>();
+            List<JALREREN.Electron.Wrapper.Database.Device> tcpDevices = new List<JALREREN.Electron.Wrapper.Database.Device>();
+            List<KeyValuePair<ConnectedDevice, JALREREN.Electron.Wrapper.Database.Device>> deviceTables = new List<KeyValuePair<ConnectedDevice, JALREREN.Electron.Wrapper.Database.Device>>();
             foreach (WriteDevices device in modbusParams.devicesToWrite)
             {
                 ModbusConnectStatusTCP modbusConnectStatus = new ModbusConnectStatusTCP();
@@ -373,7 +373,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                         }
                         if (this.FoundDevice < foundDevices)
                         {
-                            tcpDevices.Add(new Device()
+                            tcpDevices.Add(new JALREREN.Electron.Wrapper.Database.Device()
                             {
                                 DeviceTypeID = DeviceTypeIDEnum.Bridged_UWP_Device,
                                 BridgeID = null,
@@ -384,7 +384,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                 StopBits = null,
                                 Timeout = modbusParams.timeout
                             });
-                            deviceTables.Add(new KeyValuePair<ConnectedDevice, Device>(Enumerable.Last(this.ConDevice.ConnectedDevices), Enumerable.Last(tcpDevices)));
+                            deviceTables.Add(new KeyValuePair<ConnectedDevice, JALREREN.Electron.Wrapper.Database.Device>(Enumerable.Last(this.ConDevice.ConnectedDevices), Enumerable.Last(tcpDevices)));
                         }
                         this.FoundDevice = foundDevices;
                         // The connected-device list is copied before DestroyConnection and then

@@ -13,5 +13,6 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
         Unauthorized = 401,
         Unavailable = 503,
         BridgeBusy = 409,
+        BridgeTunnelError = 502,
     }
 }

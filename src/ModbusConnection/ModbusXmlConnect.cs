@@ -14,6 +14,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
         Connected = 10,
         Connecting = 20,
         Disconnected = 30,
+        Error = 40,
     }
 }
 

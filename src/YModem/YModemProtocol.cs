@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using static JALREREN.Electron.Wrapper.Crc16;
 
 
 namespace JALREREN.Electron.Wrapper.YModem
