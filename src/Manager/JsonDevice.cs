@@ -15,7 +15,8 @@ namespace JALREREN.Electron.Wrapper.Manager
 
         private JsonDevice()
         {
-            string file = Path.Combine(Path.GetDirectoryName(typeof(JsonDevice).Assembly.Location), "devices.json");
+            // CodeBase is where the assembly was loaded from, also when a runner shadow-copies it.
+            string file = Path.Combine(Path.GetDirectoryName(new System.Uri(typeof(JsonDevice).Assembly.CodeBase).LocalPath), "devices.json");
             DicAvailableDevices = JsonConvert.DeserializeObject<Dictionary<int, Device>>(File.ReadAllText(file));
         }
 

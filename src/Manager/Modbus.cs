@@ -98,7 +98,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                             // start.
                             if (this.AbortModbusConnect)
                             {
-                                ConnectionData.DestroyConnection();
+                                ConnectionData?.DestroyConnection();
                                 this.AbortModbusConnect = false;
                                 return;
                             }
