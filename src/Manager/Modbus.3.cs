@@ -64,7 +64,6 @@ namespace JALREREN.Electron.Wrapper.Manager
 
         internal void TestLoraConnection(ref QueryCallback result)
         {
-            // This takes a lock, and the method never releases it on any path.
             LockResource("TestLoraConnection");
             KeyValuePair<bool, ushort[]> resultRead = ReadHoldingRegisters(
                 Constants.UWPA_DEVICE_ADDRESS,
@@ -89,6 +88,7 @@ namespace JALREREN.Electron.Wrapper.Manager
             {
                 result.SetError(QueryCallback.CodeEnum.Error, "LoRa non connesso");
             }
+            UnLockResource("TestLoraConnection");
         }
 
         internal void DeviceReadValues(ref QueryCallback result, JObject parsedJson)
