@@ -299,10 +299,10 @@ namespace JALREREN.Electron.Wrapper.Tests
             ConnectToMeter(new Dictionary<string, object> { ["1"] = Meter(1), [Constants.UWPA_DEVICE_ADDRESS.ToString()] = new { registers = new Dictionary<string, ushort> { ["11"] = 1665 } } });
 
             Assert.Equal("LoRa connesso", Invoke("TestLoraConnection").Success);
-            meter[Constants.UWPA_DEVICE_ADDRESS, 11] = 100;
-            Assert.Equal("LoRa non connesso", Invoke("TestLoraConnection").ErrorMessage);
             Task<QueryCallback> read = Task.Run(() => Invoke("DeviceReadValues", new { device_address = 1, registers = new { a = new { address = "1000" } } }));
             Assert.True(read.Wait(5000), "the line stays locked");
+            meter[Constants.UWPA_DEVICE_ADDRESS, 11] = 100;
+            Assert.Equal("LoRa non connesso", Invoke("TestLoraConnection").ErrorMessage);
         }
     }
 }
