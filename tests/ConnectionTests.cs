@@ -29,6 +29,7 @@ namespace JALREREN.Electron.Wrapper.Tests
             Assert.Contains("{\"Status\":10,\"Message\":\"\",\"IsToCheck\":false}", Pushed);
 
             Invoke("StopCheckConnectionStatusThread");
+            Thread.Sleep(200);
             Pushed.Clear();
             Invoke("GetStatus", null, Subscriber);
             WaitFor(() => Pushed.Count > 0);

@@ -244,7 +244,7 @@ namespace JALREREN.Electron.Wrapper.Manager
         internal bool UpdateDeviceAddress(uint deviceAddress, int newAddress, bool forceUpdate)
         {
             //Search both addresses
-            IEnumerable<ConnectedDevice> deviceToChange = ConnectedDevices.Where(p => p.Address == (int)deviceAddress);
+            IEnumerable<ConnectedDevice> deviceToChange = ConnectedDevices.Where(p => p.Address == (int)deviceAddress).ToList();
             // forceUpdate skips the collision check, so several entries can end up sharing
             // newAddress.
             if (forceUpdate || !ConnectedDevices.Where(p => p.Address == newAddress).Any())

@@ -136,8 +136,10 @@ namespace ModbusDevice
 
         public void ServeRtu(string device)
         {
-            FileStream line = new FileStream(device, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
-            lock (open) open.Add(line);
+            // One stream each way: a write on a read-write FileStream drops the bytes it has read ahead.
+            FileStream line = new FileStream(device, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+            FileStream output = new FileStream(device, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
+            lock (open) { open.Add(line); open.Add(output); }
             Start(() =>
             {
                 List<byte> frame = new List<byte>();
@@ -163,8 +165,8 @@ namespace ModbusDevice
                     ushort replyCrc = Crc16(answer, answer.Length - 2);
                     answer[answer.Length - 2] = (byte)replyCrc;
                     answer[answer.Length - 1] = (byte)(replyCrc >> 8);
-                    line.Write(answer, 0, answer.Length);
-                    line.Flush();
+                    output.Write(answer, 0, answer.Length);
+                    output.Flush();
                 }
             });
         }
