@@ -35,6 +35,7 @@ namespace JALREREN.Electron.Wrapper.Tests
         {
             Constants.SQLiteFullPath = Path.Combine(Path.GetTempPath(), "wrapper-tests", Guid.NewGuid() + ".sqlite");
             wrapper = wrapper ?? new CefQueryWrapper();
+            Manager.Database.GetInstance();
         }
 
         protected Func<object, Task<object>> Payload => pushed =>

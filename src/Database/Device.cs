@@ -223,7 +223,7 @@ UPDATE devices
                 isSuccessful = connectionDB.Execute(@"
 DELETE FROM devices
 WHERE BridgeID = @BridgeID;
-", new { BridgeId = bridgeId }) == 1;
+", new { BridgeID = bridgeId }) == 1;
             }
 
             return isSuccessful;
