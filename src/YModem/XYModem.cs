@@ -261,6 +261,8 @@ namespace JALREREN.Electron.Wrapper.YModem
                 }
 
 
+                // The receiver asks for the next file header with 'C' before it takes the null block.
+                ReadByte(ControlSignals.Letter_C, 1000);
                 Console.WriteLine("Sending Null Block Payload");
                 transferChunk.PayloadFromNullBlock();
                 transferChunk.PrintChunk();
