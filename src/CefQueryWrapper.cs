@@ -146,6 +146,7 @@ namespace JALREREN.Electron.Wrapper
                     }
                     break;
                 case "WiredScan":
+                    Waiter.Reset();
                     siuMbm.Update_Wired_Scan_Payload = payload;
                     siuMbm.WiredScan(ref result, request["scanSettings"].ToObject<SiuMbm.TMBusScanInData>(), ScanFile(request), false, SiuMbm.DeviceNameToType((string)request["deviceName"] ?? ""));
                     if (!result.IsError)

@@ -20,7 +20,7 @@ namespace JALREREN.Electron.Wrapper.Tests
     /// </summary>
     public abstract class HostTest : IDisposable
     {
-        private static CefQueryWrapper wrapper;
+        protected static CefQueryWrapper wrapper;
         private static int nextPort = 15020;
         private static MeterSimulator serialMeters;
         private readonly List<MeterSimulator> meters = new List<MeterSimulator>();

@@ -79,7 +79,7 @@ namespace JALREREN.Electron.Wrapper.DllWrapper
             public byte ALA_Version;
             public byte ALA_DeviceType;
             public sbyte RSSI;
-            public DateTime LastArrived;
+            public double LastArrived;
             public bool Cripted;
         }
 
