@@ -24,16 +24,16 @@ namespace JALREREN.Electron.Wrapper.Tests
 
             Invoke("GetStatus", null, Subscriber);
             WaitFor(() => Pushed.Count > 0);
-            Assert.True((bool)JToken.Parse(Pushed[0])["IsToCheck"]);
+            Assert.True((bool)JToken.Parse(PushedNow[0])["IsToCheck"]);
             Invoke("ModbusConnect", new { deviceType = "UWPA", port = SerialPort, baud_rate = 9600, parity = "N", stop_bits = 1, address = 3, timeout = 100 });
-            Assert.Contains("{\"Status\":10,\"Message\":\"\",\"IsToCheck\":false}", Pushed);
+            Assert.Contains("{\"Status\":10,\"Message\":\"\",\"IsToCheck\":false}", PushedNow);
 
             Invoke("StopCheckConnectionStatusThread");
             Thread.Sleep(200);
-            Pushed.Clear();
+            lock (Pushed) Pushed.Clear();
             Invoke("GetStatus", null, Subscriber);
             WaitFor(() => Pushed.Count > 0);
-            Assert.True((bool)JToken.Parse(Pushed.Single())["IsToCheck"]);
+            Assert.True((bool)JToken.Parse(PushedNow.Single())["IsToCheck"]);
         }
 
         [Fact]

@@ -93,7 +93,7 @@ namespace JALREREN.Electron.Wrapper.Tests
             Assert.True((int)done["Progress"] < 100);
             Assert.Single(Json(Invoke("GetDevicesJSON", new { })));
 
-            Pushed.Clear();
+            lock (Pushed) Pushed.Clear();
             scan = Task.Run(() => Invoke("ModbusConnect", range));
             WaitFor(() => Pushed.Count >= 3);
             Assert.Equal("Connessione manuale annullata", Invoke("ManualConnectCancel").Success);

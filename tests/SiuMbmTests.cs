@@ -36,8 +36,8 @@ namespace JALREREN.Electron.Wrapper.Tests
             JToken first = Json(Invoke("WiredScan", new { deviceName = "SIU-MBM01", scanSettings = new { Scan_Type = 1, MBus_Baud = 2400 }, scanFile = "scan.xml" }));
 
             Assert.Equal(1, (int)first["scanPhase"]);
-            WaitFor(() => Pushed.Any(p => p.Contains("\"scanPhase\": 3")), 10000);
-            var found = Pushed.Select(JToken.Parse).Where(p => (bool)p["found"]).ToList();
+            WaitFor(() => PushedNow.Any(p => p.Contains("\"scanPhase\": 3")), 10000);
+            var found = PushedNow.Select(JToken.Parse).Where(p => (bool)p["found"]).ToList();
             Assert.Equal(new[] { 5, 17 }, found.Select(p => (int)p["currentAddress"]));
             Assert.Equal(new[] { 12345678, 87654321 }, found.Select(p => (int)p["secondaryAddress"]));
             string xml = File.ReadAllText(saved);
@@ -50,8 +50,8 @@ namespace JALREREN.Electron.Wrapper.Tests
         {
             Assert.Equal("{\"scanPhase\": 2, \"currentAddress\": 0, \"found\": false}", Invoke("WirelessScan", new { deviceName = "SIU-MBM02", scanSettings = new { Mode = 1 } }).Success);
 
-            WaitFor(() => Pushed.Count >= 2, 6000);
-            var meters = Pushed.Take(2).Select(JToken.Parse).ToList();
+            WaitFor(() => PushedNow.Count >= 2, 6000);
+            var meters = PushedNow.Take(2).Select(JToken.Parse).ToList();
             Assert.Equal(new[] { "KAM", "ABB" }, meters.Select(m => (string)m["manufacturer"]));
             Assert.Equal(new[] { 11223344, 55667788 }, meters.Select(m => (int)m["currentAddress"]));
             Assert.Equal(new[] { "-60", "-72" }, meters.Select(m => (string)m["RSSI"]));
@@ -60,7 +60,7 @@ namespace JALREREN.Electron.Wrapper.Tests
 
             Invoke("SetWirelessScanTimer", new { enabled = false });
             Thread.Sleep(500);
-            Pushed.Clear();
+            lock (Pushed) Pushed.Clear();
             Thread.Sleep(4500);
             Assert.Empty(Pushed);
         }

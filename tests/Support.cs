@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Dynamic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using JALREREN.Electron.Wrapper;
@@ -36,6 +37,12 @@ namespace JALREREN.Electron.Wrapper.Tests
             Constants.SQLiteFullPath = Path.Combine(Path.GetTempPath(), "wrapper-tests", Guid.NewGuid() + ".sqlite");
             wrapper = wrapper ?? new CefQueryWrapper();
             Manager.Database.GetInstance();
+        }
+
+        /// <summary>A copy of Pushed, safe while a scan thread still pushes.</summary>
+        protected List<string> PushedNow
+        {
+            get { lock (Pushed) return Pushed.ToList(); }
         }
 
         protected Func<object, Task<object>> Payload => pushed =>

@@ -93,14 +93,14 @@ namespace JALREREN.Electron.Wrapper.Tests
         /// <summary>Starts a bridge scan and waits for the status that ends it.</summary>
         private JToken Scan(object request)
         {
-            Pushed.Clear();
+            lock (Pushed) Pushed.Clear();
             Assert.Equal(10, (int)Json(Invoke("ModbusConnect", request))["Status"]);
-            for (int i = 0; i < 300 && !Pushed.Select(JToken.Parse).Any(p => (int)p["Status"] >= 40); i++)
+            for (int i = 0; i < 300 && !PushedNow.Select(JToken.Parse).Any(p => (int)p["Status"] >= 40); i++)
                 Thread.Sleep(50);
             // The scan stores the devices it found after its last report.
             for (int i = 0; i < 40 && Connection.GetInstance().ConnectedDevices.Any(d => d.DatabaseId == 0); i++)
                 Thread.Sleep(50);
-            return Pushed.Select(JToken.Parse).Last();
+            return PushedNow.Select(JToken.Parse).Last();
         }
 
         private int ReadFrom(int unit)
@@ -171,27 +171,27 @@ namespace JALREREN.Electron.Wrapper.Tests
         [Fact]
         public void DoneKeepsWhatWasFoundAndAbortStoresNothing()
         {
-            Pushed.Clear();
+            lock (Pushed) Pushed.Clear();
             Invoke("ModbusConnect", TcpScan("127.0.0.40"));
-            for (int i = 0; i < 300 && Pushed.Count < 4; i++)
+            for (int i = 0; i < 300 && PushedNow.Count < 4; i++)
                 Thread.Sleep(50);
             Invoke("ModbusConnectUwpBridge_Done");
-            for (int i = 0; i < 100 && !Pushed.Select(JToken.Parse).Any(p => (int)p["Status"] == 40); i++)
+            for (int i = 0; i < 100 && !PushedNow.Select(JToken.Parse).Any(p => (int)p["Status"] == 40); i++)
                 Thread.Sleep(50);
-            JToken done = Pushed.Select(JToken.Parse).Last();
+            JToken done = PushedNow.Select(JToken.Parse).Last();
             Assert.Equal(40, (int)done["Status"]);
             Assert.True((int)done["Progress"] < 100);
             Assert.Equal(2, (int)done["FoundedDevices"]);
             Assert.Equal(2, Json(Invoke("GetDevicesJSON", new { })).Count());
 
-            Pushed.Clear();
+            lock (Pushed) Pushed.Clear();
             Invoke("ModbusConnect", TcpScan("127.0.0.40"));
-            for (int i = 0; i < 300 && Pushed.Count < 3; i++)
+            for (int i = 0; i < 300 && PushedNow.Count < 3; i++)
                 Thread.Sleep(50);
             Invoke("ModbusConnectUwpBridge_Abort");
-            int pushedAtAbort = Pushed.Count;
+            int pushedAtAbort = PushedNow.Count;
             Thread.Sleep(1500);
-            Assert.Equal(pushedAtAbort, Pushed.Count);
+            Assert.Equal(pushedAtAbort, PushedNow.Count);
             Assert.Single(Json(Invoke("GetRecentConnections", new { ShowInRecents = true, Limit = 10 })));
         }
 
