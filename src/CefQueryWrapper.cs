@@ -43,7 +43,6 @@ namespace JALREREN.Electron.Wrapper
 
         private QueryCallback Query(string command, JObject request, object payload)
         {
-            Manager.Database.GetInstance();
             QueryCallback result = new QueryCallback();
             Modbus modbus = Modbus.GetInstance();
             Manager.Connection connection = Manager.Connection.GetInstance();

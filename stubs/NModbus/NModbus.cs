@@ -20,8 +20,6 @@ namespace NModbus
 
     public interface IStreamResource : IDisposable
     {
-        int ReadTimeout { get; set; }
-        int WriteTimeout { get; set; }
         void DiscardInBuffer();
         int Read(byte[] buffer, int offset, int count);
         void Write(byte[] buffer, int offset, int count);
@@ -312,9 +310,6 @@ namespace NModbus.Serial
         {
             this.serialPort = serialPort;
         }
-
-        public int ReadTimeout { get => serialPort.ReadTimeout; set => serialPort.ReadTimeout = value; }
-        public int WriteTimeout { get => serialPort.WriteTimeout; set => serialPort.WriteTimeout = value; }
 
         public void DiscardInBuffer()
         {
