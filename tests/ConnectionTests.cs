@@ -51,6 +51,17 @@ namespace JALREREN.Electron.Wrapper.Tests
         }
 
         [Fact]
+        public void CheckIsConnectedOnASerialLineAsksAUnitTheScanFound()
+        {
+            SerialMeters();
+            Invoke("ModbusConnect", new { port = SerialPort, baud_rate = 9600, parity = "N", stop_bits = 1, min_address = 1, max_address = 7, timeout = 100 });
+
+            List<int> statuses = Enumerable.Range(0, Constants.RETRY_FOR_DISCONNECT_STATUS).Select(i => (int)Json(Invoke("CheckIsConnected"))["Status"]).ToList();
+
+            Assert.Equal(Enumerable.Repeat(10, Constants.RETRY_FOR_DISCONNECT_STATUS), statuses);
+        }
+
+        [Fact]
         public void DevicesListShowsStoredAddressesAndFollowsAddressChanges()
         {
             SerialMeters();

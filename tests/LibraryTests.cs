@@ -16,6 +16,18 @@ namespace JALREREN.Electron.Wrapper.Tests
 {
     public class LibraryTests
     {
+        /// <summary>
+        /// A virtual line /dev/ttyUSB92 whose other end is the command's standard input and output
+        /// (a pipe: nothing there flushes what the command wrote last).
+        /// </summary>
+        private static Process StartLine(string command, string folder)
+        {
+            Process socat = Process.Start(new ProcessStartInfo("socat", "pty,link=/dev/ttyUSB92,raw,echo=0 \"EXEC:" + command + "\"") { WorkingDirectory = folder, UseShellExecute = false });
+            for (int i = 0; i < 50 && !File.Exists("/dev/ttyUSB92"); i++)
+                System.Threading.Thread.Sleep(100);
+            return socat;
+        }
+
         [Fact]
         public void YModemSendsAFileToARealReceiver()
         {
@@ -24,20 +36,23 @@ namespace JALREREN.Electron.Wrapper.Tests
             string file = Path.Combine(folder, "firmware.bin");
             byte[] content = Enumerable.Range(0, 2500).Select(i => (byte)(i * 7)).ToArray();
             File.WriteAllBytes(file, content);
-            ProcessStartInfo receiver = new ProcessStartInfo("bash", "-c \"exec rb -y < /dev/ttyUSB93 > /dev/ttyUSB93\"") { WorkingDirectory = Path.Combine(folder, "in"), UseShellExecute = false };
 
+            using (Process rb = StartLine("rb -y", Path.Combine(folder, "in")))
             using (SerialPort line = new SerialPort("/dev/ttyUSB92", 115200) { ReadTimeout = 2000 })
             {
-                // Open before the receiver starts, so that its first request is not lost.
                 line.Open();
-                Process rb = Process.Start(receiver);
                 Assert.Equal(Result.Ok, new XYModem(line).XYModemSend(file));
                 Assert.True(rb.WaitForExit(10000));
             }
 
             Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "in", "firmware.bin")));
-            using (SerialPort line = new SerialPort("/dev/ttyUSB92", 115200) { ReadTimeout = 2000 })
-                Assert.Equal(Result.WaitError, new XYModem(line).XYModemSend(file));
+            using (Process silent = StartLine("sleep 30", folder))
+            {
+                using (SerialPort line = new SerialPort("/dev/ttyUSB92", 115200) { ReadTimeout = 2000 })
+                    Assert.Equal(Result.WaitError, new XYModem(line).XYModemSend(file));
+                // SIGTERM, so that socat removes its link.
+                Process.Start("kill", silent.Id.ToString()).WaitForExit();
+            }
         }
 
         [Fact]

@@ -37,7 +37,7 @@ namespace JALREREN.Electron.Wrapper.Tests
         {
             SerialMeters();
 
-            QueryCallback found = Invoke("ModbusConnect", new { port = SerialPort, baud_rate = 9600, parity = "N", stop_bits = 1, min_address = 1, max_address = 6, timeout = 100 });
+            QueryCallback found = Invoke("ModbusConnect", new { port = SerialPort, baud_rate = 9600, parity = "E", stop_bits = 1, min_address = 1, max_address = 6, timeout = 100 });
             Assert.Equal("{\"devicesCount\":2}", found.Success);
             Assert.Equal(new[] { 3, 5 }, Json(Invoke("GetDevicesJSON", new { })).Select(d => (int)d["Address"]));
             Assert.Equal(10, (int)Json(Invoke("GetStatus", null, Subscriber))["Status"]);
@@ -45,6 +45,16 @@ namespace JALREREN.Electron.Wrapper.Tests
             QueryCallback none = Invoke("ModbusConnect", new { port = SerialPort, baud_rate = 9600, parity = "N", stop_bits = 1, min_address = 6, max_address = 8, timeout = 100 });
             Assert.True(none.IsError);
             Assert.Equal("no device found", none.ErrorMessage);
+        }
+
+        [Fact]
+        public void AMissingSerialPortIsReportedAsSuch()
+        {
+            foreach (string deviceType in new[] { "GENERIC", "UWPA" })
+            {
+                QueryCallback result = Invoke("ModbusConnect", new { deviceType, port = "/dev/ttyUSB99", baud_rate = 9600, parity = "N", stop_bits = 1, min_address = 1, max_address = 2, address = 1, timeout = 100 });
+                Assert.Equal("No port found", result.ErrorMessage);
+            }
         }
 
         [Fact]

@@ -46,16 +46,18 @@ namespace JALREREN.Electron.Wrapper.Tests
                 ["uint2"] = new { address = "1009", format = "UINT", length = "2" },
                 ["floatLsw"] = new { address = "100B", format = "FLOAT", length = "2" },
                 ["missing"] = new { address = "2000" },
+                ["uint4"] = new { address = "1005", format = "UINT", length = "4" },
             };
             JArray msw = Read("MSW", registers);
             Assert.Equal(new long[] { 65538, -1, 65535 }, msw.Take(3).Select(v => (long)v["value"]));
             Assert.Equal(1.5, (double)msw[3]["value"]);
-            Assert.Equal(new long[] { 131073, 32768 }, msw.Skip(4).Take(2).Select(v => (long)v["value"]));
+            Assert.Equal(new long[] { 281483566645248, 32768 }, msw.Skip(4).Take(2).Select(v => (long)v["value"]));
+            Assert.Equal(281483566645248, (long)msw[8]["value"]);
             Assert.Equal("false", (string)msw[7]["success"]);
             Assert.Equal(8192, (int)msw[7]["address"]);
 
             JArray lsw = Read("LSW", registers);
-            Assert.Equal(131073, (long)lsw[0]["value"]);
+            Assert.Equal(new long[] { 131073, 131073, 131073 }, new[] { 0, 4, 8 }.Select(i => (long)lsw[i]["value"]));
             Assert.Equal(2147483648, (long)lsw[5]["value"]);
             Assert.Equal(1.5, (double)lsw[6]["value"]);
             JArray msb = Read("MSB", registers);

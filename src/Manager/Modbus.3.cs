@@ -129,10 +129,14 @@ namespace JALREREN.Electron.Wrapper.Manager
                         {
                             if (readValues.Value.Length >= 4)
                             {
-                                // The four registers are combined with the lowest word first, and
-                                // this ignores deviceEndianness. Example: words {1, 0, 0, 0} give
-                                // 1, and {0, 1, 0, 0} give 65536.
+                                // The four registers are combined with the lowest word first; with
+                                // MSW the first word is the highest, as PrepareDataToWrite sends
+                                // them. Example: words {1, 0, 0, 0} give 1, and 2^48 with MSW.
                                 Int64 buildValue = readValues.Value[0] + readValues.Value[1] * (Int64)Math.Pow(2, 16) + readValues.Value[2] * (Int64)Math.Pow(2, 32) + readValues.Value[3] * (Int64)Math.Pow(2, 48);
+                                if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW)
+                                {
+                                    buildValue = readValues.Value[3] + readValues.Value[2] * (Int64)Math.Pow(2, 16) + readValues.Value[1] * (Int64)Math.Pow(2, 32) + readValues.Value[0] * (Int64)Math.Pow(2, 48);
+                                }
                                 response.Add(new ModbusResponseItemInt64()
                                 {
                                     key = item.Key,
@@ -213,9 +217,13 @@ namespace JALREREN.Electron.Wrapper.Manager
                         {
                             if (readValues.Value.Length >= 4)
                             {
-                                // This uses the same low-word-first combination as the signed
-                                // 64-bit case, and it also ignores deviceEndianness.
+                                // This uses the same word order as the signed 64-bit case: the
+                                // lowest word first, the highest first with MSW.
                                 UInt64 buildValue = readValues.Value[0] + readValues.Value[1] * (UInt64)Math.Pow(2, 16) + readValues.Value[2] * (UInt64)Math.Pow(2, 32) + readValues.Value[3] * (UInt64)Math.Pow(2, 48);
+                                if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW)
+                                {
+                                    buildValue = readValues.Value[3] + readValues.Value[2] * (UInt64)Math.Pow(2, 16) + readValues.Value[1] * (UInt64)Math.Pow(2, 32) + readValues.Value[0] * (UInt64)Math.Pow(2, 48);
+                                }
                                 response.Add(new ModbusResponseItemUInt64()
                                 {
                                     key = item.Key,

@@ -311,7 +311,11 @@ namespace JALREREN.Electron.Wrapper.Manager
                 }
                 else
                 {
-                    result.SetError(QueryCallback.CodeEnum.Error, "no device found");
+                    // An error already set ("No port found") stays.
+                    if (!result.IsError)
+                    {
+                        result.SetError(QueryCallback.CodeEnum.Error, "no device found");
+                    }
                     Connection.GetInstance().ConnectionStatus = ModbusConnection.ConnectionStatusEnum.Disconnected;
                 }
             }

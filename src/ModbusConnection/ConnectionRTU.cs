@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO.Ports;
 using NModbus;
 using NModbus.Serial;
@@ -97,7 +99,10 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
                 ConnectionInstance.ConnectionStatus = ConnectionStatusEnum.Connected;
                 return;
             }
-            bool answers = SerialPort != null && SerialPort.IsOpen && Manager.Modbus.GetInstance().ReadHoldingRegisters(CurrentAddress, 0x0B, 1, Constants.Endianness.ENDIANNESS_DONTCARE).Key;
+            // Asks a unit that the scan found when CurrentAddress is not one of them.
+            List<Manager.ConnectedDevice> found = ConnectionInstance.ConnectedDevices;
+            int address = found.Count == 0 || found.Any(d => d.Address == CurrentAddress) ? CurrentAddress : found[0].Address;
+            bool answers = SerialPort != null && SerialPort.IsOpen && Manager.Modbus.GetInstance().ReadHoldingRegisters(address, 0x0B, 1, Constants.Endianness.ENDIANNESS_DONTCARE).Key;
             ConnectionInstance.ConnectionStatus = answers ? ConnectionStatusEnum.Connected : ConnectionStatusEnum.Disconnected;
         }
 

@@ -262,7 +262,7 @@ namespace JALREREN.Electron.Wrapper.YModem
 
 
                 // The receiver asks for the next file header with 'C' before it takes the null block.
-                ReadByte(ControlSignals.Letter_C, 1000);
+                ReadByte(ControlSignals.Letter_C, 10000);
                 Console.WriteLine("Sending Null Block Payload");
                 transferChunk.PayloadFromNullBlock();
                 transferChunk.PrintChunk();
