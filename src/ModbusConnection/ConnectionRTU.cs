@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.IO.Ports;
+using System.Linq;
 using NModbus;
 using NModbus.Serial;
 using JALREREN.Electron.Wrapper.Manager;
