@@ -53,6 +53,21 @@ namespace JALREREN.Electron.Wrapper.Tests
                 // SIGTERM, so that socat removes its link.
                 Process.Start("kill", silent.Id.ToString()).WaitForExit();
             }
+            // A receiver that never asks with 'C', and one that refuses every block: both end.
+            File.WriteAllText(Path.Combine(folder, "noise.sh"), "while :; do printf x; sleep 0.01; done");
+            File.WriteAllText(Path.Combine(folder, "refuse.sh"), "printf C; while :; do sleep 0.1; printf '\\025'; done");
+            foreach (var receiver in new[] { ("sh noise.sh", Result.WaitError), ("sh refuse.sh", Result.AckError) })
+                using (Process line = StartLine(receiver.Item1, folder))
+                {
+                    using (SerialPort port = new SerialPort("/dev/ttyUSB92", 115200) { ReadTimeout = 2000 })
+                    {
+                        port.Open();
+                        var send = System.Threading.Tasks.Task.Run(() => new XYModem(port).XYModemSend(file));
+                        Assert.True(send.Wait(30000), receiver.Item1 + " holds the sender");
+                        Assert.Equal(receiver.Item2, send.Result);
+                    }
+                    Process.Start("kill", line.Id.ToString()).WaitForExit();
+                }
         }
 
         [Fact]
@@ -82,7 +97,10 @@ namespace JALREREN.Electron.Wrapper.Tests
             string first = PasswordCryptor.PwdEncrypt("secret", "");
             Assert.NotEqual(first, PasswordCryptor.PwdEncrypt("secret", ""));
             Assert.Equal("secret", PasswordCryptor.PwdDecrypt(first, ""));
-            Assert.Equal("secret", PasswordCryptor.PwdDecrypt(PasswordCryptor.PwdEncrypt("secret")));
+            // The stored IV is the one used: plain AES with it reads the text back.
+            byte[] stored = Convert.FromBase64String(PasswordCryptor.PwdEncrypt("secret", "pass"));
+            using (var aes = new System.Security.Cryptography.AesCryptoServiceProvider { Key = Encoding.UTF8.GetBytes("pass".PadRight(16, '\0')), IV = stored.Take(16).ToArray() })
+                Assert.Equal("secret", Encoding.UTF8.GetString(aes.CreateDecryptor().TransformFinalBlock(stored, 16, stored.Length - 16)));
         }
 
         [Fact]
@@ -129,7 +147,8 @@ namespace JALREREN.Electron.Wrapper.Tests
             Assert.Equal(9, fx14.MessageFrame[0]);
             Fx14Response response = new Fx14Response();
             response.Initialize(new byte[] { 9, 0x14, 4, 3, 6, 0, 5 });
-            Assert.Equal(new byte[] { 9, 0x14, 4, 9, 0x14, 4, 3, 6, 0, 5 }, response.MessageFrame);
+            Assert.Equal(new byte[] { 9, 0x14, 4, 3, 6, 0, 5 }, response.MessageFrame);
+            Assert.Equal(new byte[] { 3, 6, 0, 5 }, response.Data);
         }
     }
 }

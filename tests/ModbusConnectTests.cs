@@ -66,6 +66,8 @@ namespace JALREREN.Electron.Wrapper.Tests
 
             Assert.Equal("{\"devicesCount\":1}", result.Success);
             Assert.Equal(1664, (int)Json(Invoke("GetDevicesJSON", new { }))[0]["CalmetoCode"]);
+            StartMeters(new Dictionary<string, object> { ["1"] = Meter() }, out int port, "127.0.0.2");
+            Assert.Equal("{\"devicesCount\":1}", Invoke("ModbusConnect", new { deviceType = "UWPA", port = "127.0.0.2", ipPort = port, address = 1, timeout = 300 }).Success);
         }
 
         [Fact]

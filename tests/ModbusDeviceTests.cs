@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading.Tasks;
 using JALREREN.Electron.Wrapper.Manager;
 using JALREREN.Electron.Wrapper.ModbusConnection;
@@ -62,7 +64,16 @@ namespace JALREREN.Electron.Wrapper.Tests
             Assert.Equal(1.5, (double)lsw[6]["value"]);
             JArray msb = Read("MSB", registers);
             Assert.Equal(65538, (long)msb[0]["value"]);
-            Assert.Equal(1.5, (double)msb[6]["value"]);
+            Assert.Equal(1.5, (double)msb[3]["value"]);
+            AssertFailsAndFreesTheLine("DeviceReadValues", new { device_address = 1, registers = new { a = new { address = "zz" } } });
+        }
+
+        /// <summary>A request that throws while it holds the line leaves the line free for the next one.</summary>
+        private void AssertFailsAndFreesTheLine(string command, object request)
+        {
+            Assert.ThrowsAny<System.Exception>(() => Invoke(command, request));
+            Task<QueryCallback> read = Task.Run(() => Invoke("DeviceReadValues", new { device_address = 1, registers = new { a = new { address = "1000" } } }));
+            Assert.True(read.Wait(5000), "the line stays locked");
         }
 
         [Fact]
@@ -87,7 +98,7 @@ namespace JALREREN.Electron.Wrapper.Tests
             // Each record is its two registers, then the next sub-reply's header (length 5, type 6).
             Assert.Equal("{\"2\":[12,13,1286],\"3\":[13,14,1286],\"4\":[14,15,0]}", records.ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal("Attempting to read too many records: response can't be bigger than 253 bytes", Invoke("DeviceReadDatabaseRecords", new { device_address = 1, file = 1, length = 60, records_number = 5 }).ErrorMessage);
-            Assert.Equal("Attempting to read records over max index 9999", Invoke("DeviceReadDatabaseRecords", new { device_address = 1, file = 1, record = 9990, length = 1, records_number = 10 }).ErrorMessage);
+            Assert.Equal("Attempting to read records over max index 9999", Invoke("DeviceReadDatabaseRecords", new { device_address = 1, file = 1, record = 9991, length = 1, records_number = 10 }).ErrorMessage);
             Assert.Equal("ERROR Trying to read to too many file records", Invoke("DeviceReadDatabaseRecords", new { device_address = 1, file = 1, length = 0, records_number = 121 }).ErrorMessage);
             Assert.Equal("Error on reading database", Invoke("DeviceReadDatabaseRecords", new { device_address = 1, file = 2, length = 1, records_number = 1 }).ErrorMessage);
         }
@@ -167,6 +178,7 @@ namespace JALREREN.Electron.Wrapper.Tests
             var failing = new Dictionary<string, object> { ["bad"] = new { address = "5000", value = "1" } };
             Assert.Equal("Errore scrittura dati", Invoke("DeviceApplySettings", new { device_address = 1, values = failing }).ErrorMessage);
             Assert.Equal("Errore scrittura dati", Invoke("DeviceApplySettings", new { device_address = 1, bulkWriteLength = "4", values = failing }).ErrorMessage);
+            AssertFailsAndFreesTheLine("DeviceApplySettings", new { device_address = 1, values = new { bad = new { address = "zz", value = "1" } } });
         }
 
         [Fact]
@@ -217,6 +229,12 @@ namespace JALREREN.Electron.Wrapper.Tests
             Assert.Equal("Everything done", Invoke("DeviceApplyOfflineSettings", new { device_address = 1, bulkWriteLength = "4", values, connectionParameters = request.connectionParameters }).Success);
             var unreachable = new { parity = "@", ipAddress = "127.0.0.9", ipPort = port, timeout = 300 };
             Assert.Equal("Failed to write value", Invoke("DeviceApplyOfflineSettings", new { device_address = 1, values, connectionParameters = unreachable }).ErrorMessage);
+
+            // A range that used up its retries leaves a later range its own: 100F is written before 1010 fails.
+            var split = new Dictionary<string, object> { ["gone"] = new { address = "0F00", value = "1" }, ["last"] = new { address = "100F", value = "5" }, ["after"] = new { address = "1010", value = "6" } };
+            Invoke("DeviceApplyOfflineSettings", new { device_address = 1, bulkWriteLength = "4", values = split, connectionParameters = request.connectionParameters });
+            Assert.Equal(5, meter[1, 0x100F]);
+            AssertFailsAndFreesTheLine("DeviceApplyOfflineSettings", new { device_address = 1, values = new { bad = new { address = "zz", value = "1" } } });
         }
 
         [Fact]
@@ -232,6 +250,9 @@ namespace JALREREN.Electron.Wrapper.Tests
             Assert.Equal(4, Modbus.GetInstance().ConnectionData.MinModbusAddress);
             Assert.Equal(2, (int)Read("LSW", new { a = new { address = "1000" } })[0]["value"]);
             Assert.Equal("Error on IP change", Invoke("UpdateConnectionParameters", new { device_address = 1 }).ErrorMessage);
+            // No listed device at 4 after the reconnect: the address stays and the failure is told.
+            Assert.Equal("Failed updating device's address", Invoke("UpdateConnectionParameters", new { device_address = 4, updatingProps = new { address = 6 } }).ErrorMessage);
+            Assert.Equal(4, Modbus.GetInstance().ConnectionData.MinModbusAddress);
         }
 
         [Fact]
@@ -286,6 +307,18 @@ namespace JALREREN.Electron.Wrapper.Tests
             Assert.Equal("false", (string)Read("LSW", new { a = new { address = "1000" } })[0]["success"]);
             Assert.Equal(10, (int)Json(Invoke("Reconnect"))["Status"]);
             Assert.Equal(1, (int)Read("LSW", new { a = new { address = "1000" } })[0]["value"]);
+            // A host whose connect does not finish (its only queue place taken): no master of the old link is kept.
+            TcpListener hole = new TcpListener(IPAddress.Parse("127.0.0.7"), 0);
+            hole.Start(0);
+            using (new TcpClient("127.0.0.7", ((IPEndPoint)hole.LocalEndpoint).Port))
+            {
+                ConnectionTCP tcp = (ConnectionTCP)Modbus.GetInstance().ConnectionData;
+                tcp.IpAddress = "127.0.0.7";
+                tcp.Port = ((IPEndPoint)hole.LocalEndpoint).Port;
+                Invoke("Reconnect");
+                Assert.Equal("false", (string)Read("LSW", new { a = new { address = "1000" } })[0]["success"]);
+            }
+            hole.Stop();
 
             SerialMeters();
             Invoke("ModbusConnect", new { port = SerialPort, baud_rate = 9600, parity = "N", stop_bits = 1, min_address = 3, max_address = 3, timeout = 100 });

@@ -95,7 +95,7 @@ namespace JALREREN.Electron.Wrapper.CustomModbusFunctions
     /// </summary>
     public class Fx41Request : Modbus.IModbusMessage
     {
-        private const int _minimumFrameSize = 3;
+        private const int _minimumFrameSize = 6;
         private byte _functionCode;
         private byte _slaveAddress;
         private byte[] _protocolDataUnit;
@@ -164,7 +164,7 @@ namespace JALREREN.Electron.Wrapper.CustomModbusFunctions
         /// Initializes the specified frame.
         /// </summary>
         /// <param name="frame">The frame.</param>
-        /// <exception cref="System.FormatException">Message must be at least 3 bytes long.</exception>
+        /// <exception cref="System.FormatException">Message must be at least 6 bytes long.</exception>
         public void Initialize(byte[] frame)
         {
             if (frame.Length < _minimumFrameSize)
@@ -274,9 +274,8 @@ namespace JALREREN.Electron.Wrapper.CustomModbusFunctions
             // ByteCount is copied from the frame and is not compared with the data length.
             ByteCount = frame[2];
 
-            // The whole frame is kept as data, header bytes included, and Data returns it
-            // unchanged.
-            this._data = frame;
+            // Data is what follows the slave address, function code and byte count.
+            this._data = frame.Skip(3).ToArray();
         }
     }
 }

@@ -218,12 +218,11 @@ UPDATE devices
             bool isSuccessful = false;
             using (SQLiteConnection connectionDB = new SQLiteConnection($"Data Source={Constants.SQLiteFullPath};Version=3"))
             {
-                // Returns true only when exactly one row was deleted; removing two or more devices
-                // of one bridge returns false.
+                // Returns true once the delete ran, whatever the number of the bridge's devices.
                 isSuccessful = connectionDB.Execute(@"
 DELETE FROM devices
 WHERE BridgeID = @BridgeID;
-", new { BridgeID = bridgeId }) == 1;
+", new { BridgeID = bridgeId }) >= 0;
             }
 
             return isSuccessful;
@@ -239,12 +238,12 @@ WHERE BridgeID = @BridgeID;
 
             using (SQLiteConnection connectionDB = new SQLiteConnection($"Data Source={Constants.SQLiteFullPath};Version=3"))
             {
-                // Removes devices not tied to a saved connection; the result is true only when
-                // exactly one row went.
+                // Removes devices not tied to a saved connection; the result is true once the
+                // delete ran, however many rows went.
                 isSuccessful = connectionDB.Execute(@"
 DELETE FROM devices
 WHERE ConnectionID is null;
-") == 1;
+") >= 0;
             }
 
             return isSuccessful;

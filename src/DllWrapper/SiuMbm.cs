@@ -285,7 +285,7 @@ namespace JALREREN.Electron.Wrapper.DllWrapper
 
         public static bool PingDevice(string ipAddress, int timeout)
         {
-            var ping = new Ping();
+            using var ping = new Ping();
             var response = ping.Send(ipAddress, timeout);
             return response.Status == IPStatus.Success;
         }

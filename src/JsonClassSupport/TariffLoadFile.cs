@@ -58,6 +58,8 @@ namespace JALREREN.Electron.Wrapper.JsonClassSupport
         /// </summary>
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public string holidaysTariff { get; set; }
+        // A payload's holidays replace the starting empty group instead of following it.
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<List<PeriodDefinition>> holidays { get; set; }
         [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public List<int> holidaysPrefestives { get; set; }

@@ -174,7 +174,7 @@ namespace JALREREN.Electron.Wrapper.Manager
 
         /// <summary>
         /// One function 0x14 request for recordsNumber records of length registers from record on;
-        /// the reply frame as Fx14Response.Data holds it, empty on failure.
+        /// the reply's records as Fx14Response.Data holds them, empty on failure.
         /// </summary>
         internal byte[] ReadMultipleFileRecord(int slaveAddress, int file, int record, int length, int recordsNumber, Constants.Endianness endianness)
         {

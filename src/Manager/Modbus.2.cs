@@ -569,13 +569,14 @@ namespace JALREREN.Electron.Wrapper.Manager
 				if (device3.GetDevice(switchTo.InstanceId))
 				{
 					int foundCount = 0;
-					this.CreateConnection(device3.Port, device3.Speed, 0, null, 8, device3.StopBits.GetValueOrDefault(), device3.Address, device3.Address, device3.Timeout, ref foundCount);
+					if (!this.CreateConnection(device3.Port, device3.Speed, 0, null, 8, device3.StopBits.GetValueOrDefault(), device3.Address, device3.Address, device3.Timeout, ref foundCount))
+					{
+						result.SetError(QueryCallback.CodeEnum.Error, "Error on switch connection");
+					}
 				}
 				else
 				{
-					// A device missing from the database is reported as the plain string "Ok"
-					// here, not as an error.
-					result.Success = "Ok";
+					result.SetError(QueryCallback.CodeEnum.NotFound, "Internal error (dbData)");
 				}
 			}
 			else if (this.ConnectionData is ConnectionRTU)
@@ -598,7 +599,11 @@ namespace JALREREN.Electron.Wrapper.Manager
 				}
 			}
 			FirmwareUpdate.GetInstance().LockConnectionStatusRequest = false;
-			Connection.GetInstance().ConnectionStatus = ConnectionStatusEnum.Connected;
+			// A failed switch leaves the status that the link set.
+			if (!result.IsError)
+			{
+				Connection.GetInstance().ConnectionStatus = ConnectionStatusEnum.Connected;
+			}
 		}
 	}
 }

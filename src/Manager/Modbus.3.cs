@@ -99,232 +99,254 @@ namespace JALREREN.Electron.Wrapper.Manager
             uint deviceAddress = Convert.ToUInt32(modbusDeviceRequest.device_address);
             List<ModbusResponseItem> response = new List<ModbusResponseItem>();
             LockResource("DeviceReadValues");
-            Dictionary<string, ushort[]> rilevazioni_temp_dehu = new Dictionary<string, ushort[]>();
-            foreach (var item in modbusDeviceRequest.registers)
+            try
             {
-                // The length is parsed as hexadecimal, while the format branches below compare the
-                // raw string against "2" and "4". A missing length reads a single register.
-                int length = item.Value.length != null ? Convert.ToInt32(item.Value.length, 16) : 1;
-                KeyValuePair<bool, ushort[]> readValues;
-                //controllo richiesta già effettuata sullo stesso address
-                if (rilevazioni_temp_dehu.ContainsKey(item.Value.address))
+                Dictionary<string, ushort[]> rilevazioni_temp_dehu = new Dictionary<string, ushort[]>();
+                foreach (var item in modbusDeviceRequest.registers)
                 {
-                    readValues = new KeyValuePair<bool, ushort[]>(true, rilevazioni_temp_dehu[item.Value.address]);
-                }
-                else
-                {
-                    readValues = ReadHoldingRegisters((ushort)deviceAddress, (ushort)Convert.ToInt32(item.Value.address, 16), (ushort)length, deviceEndianness);
-                }
-                //memorizzo rilevazione con scalefactor
-                if (readValues.Key && item.Key.Contains(".scaleFactor") && !rilevazioni_temp_dehu.ContainsKey(item.Value.address))
-                {
-                    rilevazioni_temp_dehu.Add(item.Value.address, readValues.Value);
-                }
-                int addressDec = DeviceParameters.Utils.GetAddressByStringInt32(item.Value.address);
-                if (readValues.Key && readValues.Value.Length > 0)
-                {
-                    if (string.IsNullOrEmpty(item.Value.format) || item.Value.format == "INT")
+                    // The length is parsed as hexadecimal, while the format branches below compare the
+                    // raw string against "2" and "4". A missing length reads a single register.
+                    int length = item.Value.length != null ? Convert.ToInt32(item.Value.length, 16) : 1;
+                    KeyValuePair<bool, ushort[]> readValues;
+                    //controllo richiesta già effettuata sullo stesso address
+                    if (rilevazioni_temp_dehu.ContainsKey(item.Value.address))
                     {
-                        if (item.Value.length == "4")
-                        {
-                            if (readValues.Value.Length >= 4)
-                            {
-                                // The four registers are combined with the lowest word first; with
-                                // MSW the first word is the highest, as PrepareDataToWrite sends
-                                // them. Example: words {1, 0, 0, 0} give 1, and 2^48 with MSW.
-                                Int64 buildValue = readValues.Value[0] + readValues.Value[1] * (Int64)Math.Pow(2, 16) + readValues.Value[2] * (Int64)Math.Pow(2, 32) + readValues.Value[3] * (Int64)Math.Pow(2, 48);
-                                if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW)
-                                {
-                                    buildValue = readValues.Value[3] + readValues.Value[2] * (Int64)Math.Pow(2, 16) + readValues.Value[1] * (Int64)Math.Pow(2, 32) + readValues.Value[0] * (Int64)Math.Pow(2, 48);
-                                }
-                                response.Add(new ModbusResponseItemInt64()
-                                {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "true",
-                                    value = buildValue
-                                });
-                            }
-                            else
-                            {
-                                response.Add(new ModbusResponseItem()
-                                {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "false"
-                                });
-                            }
-                        }
-                        else if (item.Value.length == "2")
-                        {
-                            if (readValues.Value.Length >= 2)
-                            {
-                                Int32 buildValue = readValues.Value[0] + readValues.Value[1] * (Int32)Math.Pow(2, 16);
-                                // By default word 0 is the low word. For MSW and MSB the words are
-                                // swapped. Example: words {0x0001, 0x0002} give 0x00020001 by
-                                // default and 0x00010002 when swapped.
-                                if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW || deviceEndianness == Constants.Endianness.ENDIANNESS_MSB)
-                                {
-                                    buildValue = readValues.Value[1] + readValues.Value[0] * (Int32)Math.Pow(2, 16);
-                                }
-                                response.Add(new ModbusResponseItemInt()
-                                {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "true",
-                                    value = buildValue
-                                });
-                            }
-                            else
-                            {
-                                response.Add(new ModbusResponseItem()
-                                {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "false"
-                                });
-                            }
-                        }
-                        else
-                        {
-                            if (readValues.Value.Length >= 1)
-                            {
-                                // A single register is sign-extended through Int16, so 0xFFFF
-                                // comes out as -1.
-                                Int32 buildValue = (Int16)readValues.Value[0];
-                                response.Add(new ModbusResponseItemInt()
-                                {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "true",
-                                    value = buildValue
-                                });
-                            }
-                            else
-                            {
-                                response.Add(new ModbusResponseItem()
-                                {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "false"
-                                });
-                            }
-                        }
+                        readValues = new KeyValuePair<bool, ushort[]>(true, rilevazioni_temp_dehu[item.Value.address]);
                     }
-                    else if (item.Value.format == "UINT")
+                    else
                     {
-                        if (item.Value.length == "4")
+                        readValues = ReadHoldingRegisters((ushort)deviceAddress, (ushort)Convert.ToInt32(item.Value.address, 16), (ushort)length, deviceEndianness);
+                    }
+                    //memorizzo rilevazione con scalefactor
+                    if (readValues.Key && item.Key.Contains(".scaleFactor") && !rilevazioni_temp_dehu.ContainsKey(item.Value.address))
+                    {
+                        rilevazioni_temp_dehu.Add(item.Value.address, readValues.Value);
+                    }
+                    int addressDec = DeviceParameters.Utils.GetAddressByStringInt32(item.Value.address);
+                    if (readValues.Key && readValues.Value.Length > 0)
+                    {
+                        if (string.IsNullOrEmpty(item.Value.format) || item.Value.format == "INT")
                         {
-                            if (readValues.Value.Length >= 4)
+                            if (item.Value.length == "4")
                             {
-                                // This uses the same word order as the signed 64-bit case: the
-                                // lowest word first, the highest first with MSW.
-                                UInt64 buildValue = readValues.Value[0] + readValues.Value[1] * (UInt64)Math.Pow(2, 16) + readValues.Value[2] * (UInt64)Math.Pow(2, 32) + readValues.Value[3] * (UInt64)Math.Pow(2, 48);
-                                if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW)
+                                if (readValues.Value.Length >= 4)
                                 {
-                                    buildValue = readValues.Value[3] + readValues.Value[2] * (UInt64)Math.Pow(2, 16) + readValues.Value[1] * (UInt64)Math.Pow(2, 32) + readValues.Value[0] * (UInt64)Math.Pow(2, 48);
+                                    // The four registers are combined with the lowest word first; with
+                                    // MSW the first word is the highest, as PrepareDataToWrite sends
+                                    // them. Example: words {1, 0, 0, 0} give 1, and 2^48 with MSW.
+                                    Int64 buildValue = readValues.Value[0] + readValues.Value[1] * (Int64)Math.Pow(2, 16) + readValues.Value[2] * (Int64)Math.Pow(2, 32) + readValues.Value[3] * (Int64)Math.Pow(2, 48);
+                                    if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW)
+                                    {
+                                        buildValue = readValues.Value[3] + readValues.Value[2] * (Int64)Math.Pow(2, 16) + readValues.Value[1] * (Int64)Math.Pow(2, 32) + readValues.Value[0] * (Int64)Math.Pow(2, 48);
+                                    }
+                                    response.Add(new ModbusResponseItemInt64()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "true",
+                                        value = buildValue
+                                    });
                                 }
-                                response.Add(new ModbusResponseItemUInt64()
+                                else
                                 {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "true",
-                                    value = buildValue
-                                });
-                            }
-                            else
-                            {
-                                response.Add(new ModbusResponseItem()
-                                {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "false"
-                                });
-                            }
-                        }
-                        else if (item.Value.length == "2")
-                        {
-                            if (readValues.Value.Length >= 2)
-                            {
-                                // The words are cast and shifted as int before the UInt32 cast, so
-                                // a high word of 0x8000 or above still produces the expected
-                                // unsigned bit pattern.
-                                UInt32 buildValue = readValues.Value[0] + (UInt32)((readValues.Value[1]) << 16);
-                                if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW || deviceEndianness == Constants.Endianness.ENDIANNESS_MSB)
-                                {
-                                    buildValue = readValues.Value[1] + (UInt32)((readValues.Value[0]) << 16);
+                                    response.Add(new ModbusResponseItem()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "false"
+                                    });
                                 }
-                                response.Add(new ModbusResponseItemUInt()
+                            }
+                            else if (item.Value.length == "2")
+                            {
+                                if (readValues.Value.Length >= 2)
                                 {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "true",
-                                    value = buildValue
-                                });
+                                    Int32 buildValue = readValues.Value[0] + readValues.Value[1] * (Int32)Math.Pow(2, 16);
+                                    // By default word 0 is the low word. For MSW and MSB the words are
+                                    // swapped. Example: words {0x0001, 0x0002} give 0x00020001 by
+                                    // default and 0x00010002 when swapped.
+                                    if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW || deviceEndianness == Constants.Endianness.ENDIANNESS_MSB)
+                                    {
+                                        buildValue = readValues.Value[1] + readValues.Value[0] * (Int32)Math.Pow(2, 16);
+                                    }
+                                    response.Add(new ModbusResponseItemInt()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "true",
+                                        value = buildValue
+                                    });
+                                }
+                                else
+                                {
+                                    response.Add(new ModbusResponseItem()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "false"
+                                    });
+                                }
                             }
                             else
                             {
-                                response.Add(new ModbusResponseItem()
+                                if (readValues.Value.Length >= 1)
                                 {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "false"
-                                });
+                                    // A single register is sign-extended through Int16, so 0xFFFF
+                                    // comes out as -1.
+                                    Int32 buildValue = (Int16)readValues.Value[0];
+                                    response.Add(new ModbusResponseItemInt()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "true",
+                                        value = buildValue
+                                    });
+                                }
+                                else
+                                {
+                                    response.Add(new ModbusResponseItem()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "false"
+                                    });
+                                }
                             }
                         }
-                        else
+                        else if (item.Value.format == "UINT")
                         {
-                            if (readValues.Value.Length >= 1)
+                            if (item.Value.length == "4")
                             {
-                                UInt32 buildValue = readValues.Value[0];
-                                response.Add(new ModbusResponseItemUInt()
+                                if (readValues.Value.Length >= 4)
                                 {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "true",
-                                    value = buildValue
-                                });
+                                    // This uses the same word order as the signed 64-bit case: the
+                                    // lowest word first, the highest first with MSW.
+                                    UInt64 buildValue = readValues.Value[0] + readValues.Value[1] * (UInt64)Math.Pow(2, 16) + readValues.Value[2] * (UInt64)Math.Pow(2, 32) + readValues.Value[3] * (UInt64)Math.Pow(2, 48);
+                                    if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW)
+                                    {
+                                        buildValue = readValues.Value[3] + readValues.Value[2] * (UInt64)Math.Pow(2, 16) + readValues.Value[1] * (UInt64)Math.Pow(2, 32) + readValues.Value[0] * (UInt64)Math.Pow(2, 48);
+                                    }
+                                    response.Add(new ModbusResponseItemUInt64()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "true",
+                                        value = buildValue
+                                    });
+                                }
+                                else
+                                {
+                                    response.Add(new ModbusResponseItem()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "false"
+                                    });
+                                }
+                            }
+                            else if (item.Value.length == "2")
+                            {
+                                if (readValues.Value.Length >= 2)
+                                {
+                                    // The words are cast and shifted as int before the UInt32 cast, so
+                                    // a high word of 0x8000 or above still produces the expected
+                                    // unsigned bit pattern.
+                                    UInt32 buildValue = readValues.Value[0] + (UInt32)((readValues.Value[1]) << 16);
+                                    if (deviceEndianness == Constants.Endianness.ENDIANNESS_MSW || deviceEndianness == Constants.Endianness.ENDIANNESS_MSB)
+                                    {
+                                        buildValue = readValues.Value[1] + (UInt32)((readValues.Value[0]) << 16);
+                                    }
+                                    response.Add(new ModbusResponseItemUInt()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "true",
+                                        value = buildValue
+                                    });
+                                }
+                                else
+                                {
+                                    response.Add(new ModbusResponseItem()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "false"
+                                    });
+                                }
                             }
                             else
                             {
-                                response.Add(new ModbusResponseItem()
+                                if (readValues.Value.Length >= 1)
                                 {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "false"
-                                });
+                                    UInt32 buildValue = readValues.Value[0];
+                                    response.Add(new ModbusResponseItemUInt()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "true",
+                                        value = buildValue
+                                    });
+                                }
+                                else
+                                {
+                                    response.Add(new ModbusResponseItem()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "false"
+                                    });
+                                }
                             }
-                        }
 
-                    }
-                    else if (item.Value.format == "FLOAT")
-                    {
-                        if (readValues.Value.Length >= 2)
+                        }
+                        else if (item.Value.format == "FLOAT")
                         {
-                            byte[] buffer = new byte[4];
-                            // LSW and MSB place word 0 in the low bytes of the little-endian
-                            // buffer that BitConverter reads. MSW and the remaining endiannesses
-                            // place word 1 there instead.
-                            if (deviceEndianness == Constants.Endianness.ENDIANNESS_LSW || deviceEndianness == Constants.Endianness.ENDIANNESS_MSB)
+                            if (readValues.Value.Length >= 2)
                             {
-                                buffer[0] = (byte)readValues.Value[0];
-                                buffer[1] = (byte)(readValues.Value[0] >> 8);
-                                buffer[2] = (byte)readValues.Value[1];
-                                buffer[3] = (byte)(readValues.Value[1] >> 8);
+                                byte[] buffer = new byte[4];
+                                // LSW places word 0 in the low bytes of the little-endian buffer
+                                // that BitConverter reads. MSW, MSB (as for integers and as
+                                // PrepareDataToWrite sends floats) and DONTCARE place word 1 there.
+                                if (deviceEndianness == Constants.Endianness.ENDIANNESS_LSW)
+                                {
+                                    buffer[0] = (byte)readValues.Value[0];
+                                    buffer[1] = (byte)(readValues.Value[0] >> 8);
+                                    buffer[2] = (byte)readValues.Value[1];
+                                    buffer[3] = (byte)(readValues.Value[1] >> 8);
+                                }
+                                else
+                                {
+                                    buffer[0] = (byte)readValues.Value[1];
+                                    buffer[1] = (byte)(readValues.Value[1] >> 8);
+                                    buffer[2] = (byte)readValues.Value[0];
+                                    buffer[3] = (byte)(readValues.Value[0] >> 8);
+                                }
+                                double floatValue = BitConverter.ToSingle(buffer, 0);
+                                // The value is rounded to three decimals. NaN and infinity survive
+                                // rounding, so the check below turns them into a failed item instead
+                                // of a value.
+                                floatValue = Math.Round(floatValue, 3);
+                                if (Double.IsNaN(floatValue) || Double.IsInfinity(floatValue))
+                                {
+                                    response.Add(new ModbusResponseItem()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "false"
+                                    });
+                                }
+                                else
+                                {
+                                    response.Add(new ModbusResponseItemFloat()
+                                    {
+                                        key = item.Key,
+                                        address = addressDec,
+                                        success = "true",
+                                        value = floatValue
+                                    });
+                                }
                             }
                             else
-                            {
-                                buffer[0] = (byte)readValues.Value[1];
-                                buffer[1] = (byte)(readValues.Value[1] >> 8);
-                                buffer[2] = (byte)readValues.Value[0];
-                                buffer[3] = (byte)(readValues.Value[0] >> 8);
-                            }
-                            double floatValue = BitConverter.ToSingle(buffer, 0);
-                            // The value is rounded to three decimals. NaN and infinity survive
-                            // rounding, so the check below turns them into a failed item instead
-                            // of a value.
-                            floatValue = Math.Round(floatValue, 3);
-                            if (Double.IsNaN(floatValue) || Double.IsInfinity(floatValue))
                             {
                                 response.Add(new ModbusResponseItem()
                                 {
@@ -333,16 +355,18 @@ namespace JALREREN.Electron.Wrapper.Manager
                                     success = "false"
                                 });
                             }
-                            else
+                        }
+                        else if (item.Value.format == "SEC1")
+                        {
+                            // SEC1 items always report the fixed string "0" when the read succeeded.
+                            // No register data is decoded for them.
+                            response.Add(new ModbusResponseItemString()
                             {
-                                response.Add(new ModbusResponseItemFloat()
-                                {
-                                    key = item.Key,
-                                    address = addressDec,
-                                    success = "true",
-                                    value = floatValue
-                                });
-                            }
+                                key = item.Key,
+                                address = addressDec,
+                                success = "true",
+                                value = "0"
+                            });
                         }
                         else
                         {
@@ -354,18 +378,6 @@ namespace JALREREN.Electron.Wrapper.Manager
                             });
                         }
                     }
-                    else if (item.Value.format == "SEC1")
-                    {
-                        // SEC1 items always report the fixed string "0" when the read succeeded.
-                        // No register data is decoded for them.
-                        response.Add(new ModbusResponseItemString()
-                        {
-                            key = item.Key,
-                            address = addressDec,
-                            success = "true",
-                            value = "0"
-                        });
-                    }
                     else
                     {
                         response.Add(new ModbusResponseItem()
@@ -374,24 +386,16 @@ namespace JALREREN.Electron.Wrapper.Manager
                             address = addressDec,
                             success = "false"
                         });
+                        // The address is logged both as the raw hex string and as its decimal value.
+                        Console.WriteLine("ERROR ON READ DATA - " + item.Value.address + " - " + Convert.ToInt32(item.Value.address, 16).ToString());
                     }
                 }
-                else
-                {
-                    response.Add(new ModbusResponseItem()
-                    {
-                        key = item.Key,
-                        address = addressDec,
-                        success = "false"
-                    });
-                    // The address is logged both as the raw hex string and as its decimal value.
-                    Console.WriteLine("ERROR ON READ DATA - " + item.Value.address + " - " + Convert.ToInt32(item.Value.address, 16).ToString());
-                }
+                result.Success = JsonConvert.SerializeObject(response);
             }
-            // The lock taken above is released only here, so an exception thrown while parsing an
-            // address or length leaves it held.
-            UnLockResource("DeviceReadValues");
-            result.Success = JsonConvert.SerializeObject(response);
+            finally
+            {
+                UnLockResource("DeviceReadValues");
+            }
         }
 
         internal void DeviceReadDatabaseRecords(ref QueryCallback result, JObject parsedJson)
@@ -407,9 +411,10 @@ namespace JALREREN.Electron.Wrapper.Manager
                 result.SetError(QueryCallback.CodeEnum.Error, "Attempting to read too many records: response can't be bigger than 253 bytes");
                 return;
             }
-            // Record indexes are capped at 9999. The request is refused if record plus
-            // records_number exceeds that cap, so record 9990 with 10 records is still accepted.
-            if(deviceInfo.record + deviceInfo.records_number > 9999)
+            // Record indexes are capped at 9999. The request is refused if its last record,
+            // record plus records_number minus one, exceeds that cap, so record 9990 with 10
+            // records is still accepted.
+            if(deviceInfo.record + deviceInfo.records_number - 1 > 9999)
             {
                 result.SetError(QueryCallback.CodeEnum.Error, "Attempting to read records over max index 9999");
                 return;
@@ -431,9 +436,9 @@ namespace JALREREN.Electron.Wrapper.Manager
             }
             else
             {
-                // The first five bytes (indexes 0 to 4) are dropped so that index 0 lands on the
-                // first data byte of the first record.
-                records = records.Where((item, index) => index > 4).ToArray(); //remove useless data
+                // The first two bytes (the first record's length and reference type) are dropped
+                // so that index 0 lands on the first data byte of the first record.
+                records = records.Where((item, index) => index > 1).ToArray(); //remove useless data
                 Dictionary<string, List<int>> finalResponse = new Dictionary<string, List<int>>();
                 for (int record = 0; record < deviceInfo.records_number; record++)
                 {
@@ -544,14 +549,16 @@ namespace JALREREN.Electron.Wrapper.Manager
                         if (String.Compare(key, "address") == 0)
                         {
                             int addressToUpdate = int.Parse(value.ToString());
-                            // If the address update fails, an error is set, but the loop goes on
-                            // and the new address is still adopted. The Success assignment below
-                            // then overwrites that error.
+                            // If the address update fails, an error is set and the old address is
+                            // kept; the loop goes on with the other properties.
                             if (!Connection.GetInstance().UpdateDeviceAddress((uint)address, addressToUpdate))
                             {
                                 result.SetError(QueryCallback.CodeEnum.Error, "Failed updating device's address");
                             }
-                            address = addressToUpdate;
+                            else
+                            {
+                                address = addressToUpdate;
+                            }
                         }
                         else
                         if (String.Compare(key, "ipaddresstoupdate") == 0)
@@ -565,7 +572,10 @@ namespace JALREREN.Electron.Wrapper.Manager
                     Connection.GetInstance().ConnectedDevices.Clear();
                     ConnectionData.MinModbusAddress = ConnectionData.MaxModbusAddress = address;
                     ConnectionData.CreateConnection();
-                    result.Success = "Ip change executed";
+                    if (!result.IsError)
+                    {
+                        result.Success = "Ip change executed";
+                    }
                 }
                 else
                 if (ConnectionData is ModbusConnection.ConnectionRTU)

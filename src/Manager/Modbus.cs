@@ -298,9 +298,9 @@ namespace JALREREN.Electron.Wrapper.Manager
                 result.Success = JsonConvert.SerializeObject(modbusConnectStatus);
             }
             this.IsInModbusManualRequest = false;
-            // The device-count reply and the final status apply only to serial GENERIC and UWPA
-            // scans. Network scans already set the status and send their final reply above.
-            if (type != DeviceType.UWP_BRIDGE && !isTcpConnection)
+            // The device-count reply and the final status apply to serial GENERIC scans and to UWPA
+            // probes. Network GENERIC scans already set the status and send their final reply above.
+            if (type == DeviceType.UWPA || (type == DeviceType.GENERIC && !isTcpConnection))
             {
                 if (foundDevices > 0)
                 {

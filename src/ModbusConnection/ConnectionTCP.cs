@@ -35,24 +35,29 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
         {
             if (ClientTcp != null && ClientTcp.Connected)
             {
-                // Each call adds 200 ms on top of the current value, so repeated calls stack until
-                // RestoreTempTimeout resets it to Timeout.
+                // Each call adds 200 ms on top of the current values, so repeated calls stack until
+                // RestoreTempTimeout resets them to Timeout.
                 ClientTcp.SendTimeout += 200;
+                ClientTcp.ReceiveTimeout += 200;
             }
         }
         internal override void RestoreTempTimeout()
         {
             if (ClientTcp != null && ClientTcp.Connected)
             {
-                ClientTcp.SendTimeout = Timeout;
+                ClientTcp.SendTimeout = ClientTcp.ReceiveTimeout = Timeout;
             }
         }
         internal override CreateConnectionState CreateConnection()
         {
+            // The socket and master of an earlier attempt are released first.
+            ModbusMaster?.Dispose();
+            ModbusMaster = null;
+            ClientTcp?.Close();
             ClientTcp = new TcpClient();
             
-            // The connect attempt waits at most one second; on timeout or a failed master creation
-            // path the method still falls through and reports OK with ModbusMaster left as before.
+            // The connect attempt waits at most one second; on timeout the socket is closed, the
+            // link reported Disconnected and Error returned.
             if (ClientTcp.BeginConnect(IpAddress, Port, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(1)))
             {
                 ClientTcp.SendTimeout = ClientTcp.ReceiveTimeout = Timeout;
@@ -72,6 +77,12 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
                     System.Console.WriteLine("Errore comunication: " + e.ToString());
                     return CreateConnectionState.Error;
                 }
+            }
+            else
+            {
+                ClientTcp.Close();
+                ConnectionInstance.ConnectionStatus = ConnectionStatusEnum.Disconnected;
+                return CreateConnectionState.Error;
             }
             // Status is set to Connecting, not Connected; IsConnected decides the final state
             // later.
@@ -127,7 +138,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
         }
 
         /// <summary>
-        /// Only overwrites settings and reconnects; the old client and master are not closed here.
+        /// Only overwrites settings and reconnects; CreateConnection releases the old client and master.
         /// </summary>
         internal CreateConnectionState SwitchToNewDevice(string ipAddress, int port, int minAddress, int maxAddress, int timeout)
         {

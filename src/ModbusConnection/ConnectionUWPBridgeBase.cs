@@ -206,7 +206,6 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
                     {
                         if (builder.Length > 0) builder.Append("&");
                         builder.Append(property.Name + "=" + property.GetValue(parameters, null).ToString());
-                        builder.Append(property.GetValue(parameters, null));
                     }
                 }
             }
@@ -227,7 +226,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
             byte[] bytesEncrypted = Encoding.UTF8.GetBytes(AuthenticationKeys.PublicKey);
 
             var postParameters = new Tuple<string, string, uint>(UwpPassword, Convert.ToBase64String(bytesEncrypted), UwpTunnelPort);
-            string parameters = "?data=" + CreateGetParameters(postParameters, true);
+            string parameters = "?data=" + Uri.EscapeDataString(CreateGetParameters(postParameters, true));
             string targetGetUrl = string.Format(BASE_ENDPOINT, UwpIpAddress, "start", parameters);
             string response = GetResponse(targetGetUrl);
             var result = response == string.Empty || string.IsNullOrEmpty(response)? null : JsonConvert.DeserializeObject<WebAPIStartResponse>(response);
@@ -243,7 +242,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
         public WebAPIBaseResponse<UwpBridge.Enumerators.STOP_STATUS> Stop()
         {
             var postParameters = new Tuple<string>(UwpPassword);
-            string parameters = "?data=" + CreateGetParameters(postParameters, true);
+            string parameters = "?data=" + Uri.EscapeDataString(CreateGetParameters(postParameters, true));
             string targetGetUrl = string.Format(BASE_ENDPOINT, UwpIpAddress, "stop", parameters);
             string response = GetResponse(targetGetUrl);
             PingUwpThreadStop();
@@ -253,7 +252,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
         public WebAPIBaseResponse<UwpBridge.Enumerators.PING_STATUS> PingDevice()
         {
             var postParameters = new Tuple<string>(UwpPassword);
-            string parameters = "?data=" + CreateGetParameters(postParameters, true);
+            string parameters = "?data=" + Uri.EscapeDataString(CreateGetParameters(postParameters, true));
             string targetGetUrl = string.Format(BASE_ENDPOINT, UwpIpAddress, "ping", parameters);
             string response = GetResponse(targetGetUrl);
             return response == string.Empty || string.IsNullOrEmpty(response) ? null : JsonConvert.DeserializeObject<WebAPIBaseResponse<UwpBridge.Enumerators.PING_STATUS>>(response);
@@ -302,8 +301,8 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
                 try {
                     Thread.Sleep(Constants.UwpBridgePingInterval);
                     var pingResult = PingDevice();
-                    if(pingResult.status != UwpBridge.Enumerators.PING_STATUS.OK) {
-                        System.Console.WriteLine("PING ERROR: " + pingResult.error);
+                    if(pingResult?.status != UwpBridge.Enumerators.PING_STATUS.OK) {
+                        System.Console.WriteLine("PING ERROR: " + (pingResult == null ? "no answer" : pingResult.error));
                     }
                 } catch (Exception) {}
             }

@@ -59,6 +59,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
             if (IsTunnelConnected && ClientTcp != null && ClientTcp.Connected)
             {
                 ClientTcp.SendTimeout += 200;
+                ClientTcp.ReceiveTimeout += 200;
             }
         }
 
@@ -66,7 +67,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
         {
             if (IsTunnelConnected && ClientTcp != null && ClientTcp.Connected)
             {
-                ClientTcp.SendTimeout = Timeout;
+                ClientTcp.SendTimeout = ClientTcp.ReceiveTimeout = Timeout;
             }
         }
 
@@ -105,6 +106,8 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
                 return result;
             }
 
+            ModbusMaster?.Dispose();
+            ClientTcp?.Close();
             ClientTcp = new TcpClient();
             if (ClientTcp.BeginConnect(Constants.LocalhostIpAddress, (int)Constants.UwpBridgeJalrerenPort, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(1)))
             {
@@ -127,6 +130,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
             }
             else
             {
+                ClientTcp.Close();
                 result = CreateConnectionState.Error;
             }
 

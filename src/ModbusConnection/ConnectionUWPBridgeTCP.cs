@@ -48,6 +48,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
             if (IsTunnelConnected && ClientTcp != null && ClientTcp.Connected)
             {
                 ClientTcp.SendTimeout += 200;
+                ClientTcp.ReceiveTimeout += 200;
             }
         }
 
@@ -55,7 +56,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
         {
             if (IsTunnelConnected && ClientTcp != null && ClientTcp.Connected)
             {
-                ClientTcp.SendTimeout = Timeout;
+                ClientTcp.SendTimeout = ClientTcp.ReceiveTimeout = Timeout;
             }
         }
         internal override CreateConnectionState CreateConnection()
@@ -91,6 +92,8 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
                 return result;
             }
 
+            ModbusMaster?.Dispose();
+            ClientTcp?.Close();
             ClientTcp = new TcpClient();
             if (ClientTcp.BeginConnect(Constants.LocalhostIpAddress, (int)Constants.UwpBridgeJalrerenPort, null, null).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(1)))
             {
@@ -113,6 +116,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
             }
             else
             {
+                ClientTcp.Close();
                 result = CreateConnectionState.Error;
             }
 

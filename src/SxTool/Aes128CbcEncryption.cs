@@ -10,10 +10,11 @@ namespace JALREREN.Electron.Wrapper.SxTool
         {
             try
             {
-                AesCryptoServiceProvider aesAlg = GetCryptoProviderStandard(secretKey, initVector);
+                using AesCryptoServiceProvider aesAlg = GetCryptoProviderStandard(secretKey, initVector);
 
                 byte[] bytesToBeEncrypted = Encoding.UTF8.GetBytes(clearText);
-                byte[] encryptedBytes = aesAlg.CreateEncryptor().TransformFinalBlock(
+                using ICryptoTransform transform = aesAlg.CreateEncryptor();
+                byte[] encryptedBytes = transform.TransformFinalBlock(
                   bytesToBeEncrypted, 0, bytesToBeEncrypted.Length);
 
                 return Convert.ToBase64String(encryptedBytes);
@@ -30,10 +31,11 @@ namespace JALREREN.Electron.Wrapper.SxTool
         {
             try
             {
-                AesCryptoServiceProvider aesAlg = GetCryptoProviderStandard(secretKey, initVector);
+                using AesCryptoServiceProvider aesAlg = GetCryptoProviderStandard(secretKey, initVector);
 
                 byte[] bytesToBeDecrypted = Convert.FromBase64String(data);
-                byte[] decryptedBytes = aesAlg.CreateDecryptor().TransformFinalBlock(
+                using ICryptoTransform transform = aesAlg.CreateDecryptor();
+                byte[] decryptedBytes = transform.TransformFinalBlock(
                     bytesToBeDecrypted, 0, bytesToBeDecrypted.Length);
 
                 return Encoding.UTF8.GetString(decryptedBytes);
@@ -49,10 +51,11 @@ namespace JALREREN.Electron.Wrapper.SxTool
         {
             try
             {
-                AesCryptoServiceProvider aesAlg = GetCryptoProviderForDriver(secretKey, initVector, textEncoding);
+                using AesCryptoServiceProvider aesAlg = GetCryptoProviderForDriver(secretKey, initVector, textEncoding);
 
                 byte[] bytesToBeEncrypted = textEncoding.GetBytes(clearText);
-                byte[] encryptedBytes = aesAlg.CreateEncryptor().TransformFinalBlock(
+                using ICryptoTransform transform = aesAlg.CreateEncryptor();
+                byte[] encryptedBytes = transform.TransformFinalBlock(
                   bytesToBeEncrypted, 0, bytesToBeEncrypted.Length);
 
                 return Convert.ToBase64String(encryptedBytes);
@@ -69,10 +72,11 @@ namespace JALREREN.Electron.Wrapper.SxTool
         {
             try
             {
-                AesCryptoServiceProvider aesAlg = GetCryptoProviderForDriver(secretKey, initVector, textEncoding);
+                using AesCryptoServiceProvider aesAlg = GetCryptoProviderForDriver(secretKey, initVector, textEncoding);
 
                 byte[] bytesToBeDecrypted = Convert.FromBase64String(data);
-                byte[] decryptedBytes = aesAlg.CreateDecryptor().TransformFinalBlock(
+                using ICryptoTransform transform = aesAlg.CreateDecryptor();
+                byte[] decryptedBytes = transform.TransformFinalBlock(
                     bytesToBeDecrypted, 0, bytesToBeDecrypted.Length);
 
                 return textEncoding.GetString(decryptedBytes);
@@ -102,7 +106,7 @@ namespace JALREREN.Electron.Wrapper.SxTool
                 key = key2;
             }
 
-            var iv = Encoding.Default.GetBytes(initVector.PadRight(16, '\0'));
+            var iv = Encoding.GetEncoding(28591).GetBytes(initVector.PadRight(16, '\0'));
             if (iv.Length > 16)
             {
                 byte[] iv2 = new byte[16];

@@ -6,14 +6,13 @@ namespace JALREREN.Electron.Wrapper.SxTool
 {
     public class PasswordCryptor
     {
-        private const String SecretPassphrase =
-          "PLACEHOLDER_SECRET_PASSPHRASE";
-
-        public static string PwdEncrypt(string text, string passphrase = SecretPassphrase)
+        // The passphrase has no default: no key is kept in the program.
+        public static string PwdEncrypt(string text, string passphrase)
         {
-            var aesProvider = new AesCryptoServiceProvider();
+            using var aesProvider = new AesCryptoServiceProvider();
             aesProvider.GenerateIV();
-            string enctext = Aes128CbcEncryption.Encrypt(text, passphrase, System.Text.Encoding.Default.GetString(aesProvider.IV));
+            // Latin-1 maps each IV byte to one character and back unchanged.
+            string enctext = Aes128CbcEncryption.Encrypt(text, passphrase, System.Text.Encoding.GetEncoding(28591).GetString(aesProvider.IV));
             byte[] encbytes = Convert.FromBase64String(enctext);
             byte[] result = new byte[aesProvider.IV.Length + encbytes.Length];
             Buffer.BlockCopy(aesProvider.IV, 0, result, 0, aesProvider.IV.Length);
@@ -21,7 +20,7 @@ namespace JALREREN.Electron.Wrapper.SxTool
             return Convert.ToBase64String(result);
         }
 
-        public static string PwdDecrypt(string encrypted, string passphrase = SecretPassphrase)
+        public static string PwdDecrypt(string encrypted, string passphrase)
         {
             byte[] enccontent = Convert.FromBase64String(encrypted);
             byte[] ivbytes = new byte[16];
@@ -29,7 +28,7 @@ namespace JALREREN.Electron.Wrapper.SxTool
             Array.Copy(enccontent, ivbytes, 16);
             Array.Copy(enccontent, 16, encbytes, 0, enccontent.Length - 16);
 
-            return Aes128CbcEncryption.Decrypt(Convert.ToBase64String(encbytes), passphrase, System.Text.Encoding.Default.GetString(ivbytes));
+            return Aes128CbcEncryption.Decrypt(Convert.ToBase64String(encbytes), passphrase, System.Text.Encoding.GetEncoding(28591).GetString(ivbytes));
         }
     }
 }

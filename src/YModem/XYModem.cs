@@ -53,7 +53,7 @@ namespace JALREREN.Electron.Wrapper.YModem
                     Console.WriteLine("[Read] GOT: {0:X2}\n", readByte);
                 } while (expectedReply.HasValue && readByte != expectedReply.Value);
             }
-            catch(Exception )
+            catch (TimeoutException)
             {
                 readByte = 0;
             }
@@ -84,7 +84,7 @@ namespace JALREREN.Electron.Wrapper.YModem
                     Console.WriteLine("[Exclude] GOT: {0:X2}\n", readByte);
                 } while (skipReply.HasValue && readByte == skipReply.Value);
             }
-            catch (Exception )
+            catch (TimeoutException)
             {
                 readByte = 0;
             }
@@ -111,11 +111,13 @@ namespace JALREREN.Electron.Wrapper.YModem
             string str = string.Empty;
             int bufferLen = 3;
             bool gotResponse = false;
+            // Other bytes do not hold the wait beyond readTimeout.
+            System.Diagnostics.Stopwatch waited = System.Diagnostics.Stopwatch.StartNew();
             try
             {
                 do
                 {
-                    str += _serialPort.ReadExisting();
+                    str += (char)_serialPort.ReadByte();
                     string oldStr = str;
                     if (str.Length > bufferLen)
                     {
@@ -126,10 +128,10 @@ namespace JALREREN.Electron.Wrapper.YModem
                     {
                         Console.WriteLine("[Sequence] GOT: {0}\n", oldStr);
                     }
-                } while (!gotResponse);
-                readByte = (byte)'C';
+                } while (!gotResponse && (readTimeout == -1 || waited.ElapsedMilliseconds < readTimeout));
+                readByte = gotResponse ? (byte)'C' : (byte)0;
             }
-            catch (Exception)
+            catch (TimeoutException)
             {
                 readByte = 0;
             }
@@ -153,6 +155,8 @@ namespace JALREREN.Electron.Wrapper.YModem
 
             int sentBytes = 0;
             int totalBytes = fileData.Count();
+            // Blocks refused or unanswered in a row; the tenth ends the transfer.
+            int failedTries = 0;
 
             OpenPortIfNeeded();
 
@@ -192,10 +196,6 @@ namespace JALREREN.Electron.Wrapper.YModem
                     // Load the next chunk                    
                     payloadLen = transferChunk.PayloadFromBytes(fileData, sentBytes);
                 }
-                else
-                {
-                    first = false;
-                }
 
                 transferChunk.UpdateCrc();
 
@@ -225,6 +225,12 @@ namespace JALREREN.Electron.Wrapper.YModem
                     transferChunk.Block++;
                     chunkSize -= payloadLen;
                     sentBytes += payloadLen;
+                    first = false;
+                    failedTries = 0;
+                }
+                else if (++failedTries >= 10)
+                {
+                    return Result.AckError;
                 }
             }
 

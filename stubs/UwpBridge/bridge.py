@@ -1,14 +1,15 @@
 #!/usr/bin/env python3
 """A stand-in for the UWP bridge (a device): its web API at
 https://ADDRESS/engine/api/modbusbridge/{start|stop|ping|info}/read.php?data=JSON, as
-ConnectionUWPBridgeBase calls it. `start` allows the caller's public key on the bridge's SSH server
-(sshd, started by start.sh) and answers the gateway port; the key holds the bridge until `stop`, or
-until it has neither started nor pinged for leaseSeconds. `info` answers encrypted as the project's
-PasswordCryptor reads it with an empty passphrase. Settings: bridge.json beside this file.
+ConnectionUWPBridgeBase calls it (the query form-decoded, as a web server reads it). `start` allows
+the caller's public key on the bridge's SSH server (sshd, started by start.sh) and answers the
+gateway port; the key holds the bridge until `stop`, or until it has neither started nor pinged
+for leaseSeconds. `info` answers encrypted as the project's PasswordCryptor reads it with an empty
+passphrase. Settings: bridge.json beside this file.
 Usage: bridge.py SETTINGS CERT KEY AUTHORIZED_KEYS"""
 import base64, json, os, ssl, subprocess, sys, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
-from urllib.parse import unquote
+from urllib.parse import parse_qs
 
 settings = json.load(open(sys.argv[1]))
 cert, key, authorized_keys = sys.argv[2:5]
@@ -26,8 +27,8 @@ def allow(public_key):
 
 
 def encrypt(text):
-    """AES-128-CBC, PKCS7, zero key (empty passphrase); the 16-byte IV, all ASCII, goes first."""
-    iv = bytes(b & 0x7F for b in os.urandom(16))
+    """AES-128-CBC, PKCS7, zero key (empty passphrase); the random 16-byte IV goes first."""
+    iv = os.urandom(16)
     cipher = subprocess.run(["openssl", "enc", "-aes-128-cbc", "-K", "00" * 16, "-iv", iv.hex()],
                             input=text.encode(), capture_output=True, check=True).stdout
     return base64.b64encode(iv + cipher).decode()
@@ -68,9 +69,9 @@ class Handler(BaseHTTPRequestHandler):
     def do_GET(self):
         parts = self.path.split("?", 1)
         action = parts[0].strip("/").split("/")[-2] if parts[0].endswith("/read.php") else ""
-        query = parts[1] if len(parts) > 1 else ""
+        fields = parse_qs(parts[1]) if len(parts) > 1 else {}
         try:
-            data = json.loads(unquote(query[len("data="):])) if query.startswith("data=") else {}
+            data = json.loads(fields["data"][0]) if "data" in fields else {}
         except ValueError:
             data = None
         if action == "info":
