@@ -91,7 +91,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                         // The loop runs until the looper returns a null or empty address. Each
                         // pass checks abort first, then done, then probes the current address and
                         // calls GetNext at the end of the pass.
-                        while (!string.IsNullOrEmpty(ipConfig.GetLoppingIpAddress()))
+                        while (!string.IsNullOrEmpty(ipConfig.GetLoopingIpAddress()))
                         {
                             // On abort, the scan returns at once with no final Completed report
                             // and no database write. The flag is cleared so that the next scan can
@@ -121,14 +121,14 @@ namespace JALREREN.Electron.Wrapper.Manager
                                 {
                                     connectionParams.max_address = tcpConnectionParams.address;
                                 }
-                                if (this.CreateConnection(ipConfig.GetLoppingIpAddress(), tcpConnectionParams.ipPort, 0, null, 8, connectionParams.stop_bits, connectionParams.min_address, connectionParams.max_address, connectionParams.timeout, ref foundDevices))
+                                if (this.CreateConnection(ipConfig.GetLoopingIpAddress(), tcpConnectionParams.ipPort, 0, null, 8, connectionParams.stop_bits, connectionParams.min_address, connectionParams.max_address, connectionParams.timeout, ref foundDevices))
                                 {
                                     this.WaitForResource();
                                     if (connectionParams.isTcpBridgeEnabled)
                                     {
                                         try
                                         {
-                                            this.FoundModbusDevice(ipConfig.CurrentAddress.GetValueOrDefault(), 0xb, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, ipConfig.GetLoppingIpAddress(), false);
+                                            this.FoundModbusDevice(ipConfig.CurrentAddress.GetValueOrDefault(), 0xb, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, ipConfig.GetLoopingIpAddress(), false);
                                             // foundDevices only grows when FoundModbusDevice
                                             // records a device, so comparing it with the count
                                             // stored before the call tells whether this address
@@ -140,7 +140,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                                     DeviceTypeID = DeviceTypeIDEnum.Bridged_UWP_Device,
                                                     BridgeID = null,
                                                     Address = ipConfig.CurrentAddress.GetValueOrDefault(),
-                                                    Port = ipConfig.GetLoppingIpAddress(),
+                                                    Port = ipConfig.GetLoopingIpAddress(),
                                                     Speed = connectionParams.ipPort,
                                                     Parity = null,
                                                     StopBits = null,
@@ -163,7 +163,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                     {
                                         try
                                         {
-                                            this.FoundModbusDevice(tcpConnectionParams.address, 0xb, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, ipConfig.GetLoppingIpAddress(), false);
+                                            this.FoundModbusDevice(tcpConnectionParams.address, 0xb, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, ipConfig.GetLoopingIpAddress(), false);
                                             if (this.FoundDevice < foundDevices)
                                             {
                                                 tcpDevices.Add(new JALREREN.Electron.Wrapper.Database.Device()
@@ -171,7 +171,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                                     DeviceTypeID = DeviceTypeIDEnum.Generic_Meter,
                                                     BridgeID = null,
                                                     Address = 1,
-                                                    Port = ipConfig.GetLoppingIpAddress(),
+                                                    Port = ipConfig.GetLoopingIpAddress(),
                                                     Speed = connectionParams.ipPort,
                                                     Parity = null,
                                                     StopBits = null,
@@ -187,8 +187,8 @@ namespace JALREREN.Electron.Wrapper.Manager
                                     }
                                 }
                                 this.FoundDevice = foundDevices;
-                                modbusConnectStatus.CurrentIpAddress = ipConfig.GetLoppingIpAddress();
-                                modbusConnectStatus.Address = ipConfig.GetLoppingAddress();
+                                modbusConnectStatus.CurrentIpAddress = ipConfig.GetLoopingIpAddress();
+                                modbusConnectStatus.Address = ipConfig.GetLoopingAddress();
                                 modbusConnectStatus.FoundedDevices = this.FoundDevice;
                                 // LoopProgress is cast to int, so any fraction is dropped before
                                 // it is reported.
