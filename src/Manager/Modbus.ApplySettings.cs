@@ -23,8 +23,7 @@ namespace JALREREN.Electron.Wrapper.Manager
         {
             var data = parsedJson.ToObject<ModbusDeviceRequest>();
 
-            string instanceId = data.device_id;
-            Constants.Endianness endi = Utils.GetCurrentEndianness(data.device_endianness);
+            Constants.Endianness endianness = Utils.GetCurrentEndianness(data.device_endianness);
             uint slaveId = Convert.ToUInt32(data.device_address);
 
             uint bulkWriteLength = data.bulkWriteLength != null ? Convert.ToUInt32(data.bulkWriteLength) : 120;
@@ -52,12 +51,6 @@ namespace JALREREN.Electron.Wrapper.Manager
                     Connection.GetInstance().ConnectionStatus = ModbusConnection.ConnectionStatusEnum.Connecting;
                     AbortModbusConnect = false;
                     DoneModbusConnect = false;
-                    ModbusConnectStatusTCP mbcStatus = new ModbusConnectStatusTCP
-                    {
-                        Status = ModbusConnectStatusEnum.Initializing,
-                        Progress = 0,
-                        Port = data.connectionParameters.ipPort ?? default(int)
-                    };
                     Thread.Sleep(300);
                     int id = 0;
                     if (CreateConnection(
@@ -93,7 +86,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                     {
                         // Each pre-command is a hex register address that gets the value 1. Every
                         // failed attempt grows the temporary timeout.
-                        commOk = WriteSingleRegister((ushort)slaveId, Convert.ToInt32(command, 16), 1, endi);
+                        commOk = WriteSingleRegister((ushort)slaveId, Convert.ToInt32(command, 16), 1, endianness);
                         if (!commOk)
                         {
                             IncreaseTempTimeout();
@@ -120,7 +113,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                 {
                     // Pre-requests are written once. Key and value are both hex, and the result is not
                     // checked.
-                    WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(command.Key, 16), Convert.ToInt32(command.Value.value, 16), endi);
+                    WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(command.Key, 16), Convert.ToInt32(command.Value.value, 16), endianness);
                 }
 
                 if (bulkWrite)
@@ -162,8 +155,8 @@ namespace JALREREN.Electron.Wrapper.Manager
                                 // the bulk.
                                 if (range.Key <= address && address <= range.Value)
                                 {
-                                    List<ushort> data2 = PrepareDataToWrite(format, lenght, value, endi);
-                                    bulk.AddRange(data2);
+                                    List<ushort> words = PrepareDataToWrite(format, lenght, value, endianness);
+                                    bulk.AddRange(words);
                                 }
 
                                 // The cursor moves by the value's register count, so a two-register
@@ -173,7 +166,7 @@ namespace JALREREN.Electron.Wrapper.Manager
 
 
                             //write
-                            if (WriteMultipleRegisters((ushort)slaveId, (ushort)startAddress, bulk.ToArray(), endi))
+                            if (WriteMultipleRegisters((ushort)slaveId, (ushort)startAddress, bulk.ToArray(), endianness))
                             {
                                 //shift start
                                 startAddress += length;
@@ -243,17 +236,17 @@ namespace JALREREN.Electron.Wrapper.Manager
                         var format = pair.Value.format;
                         var value = pair.Value.value;
 
-                        List<ushort> data2 = PrepareDataToWrite(format, lenght, value, endi);
+                        List<ushort> words = PrepareDataToWrite(format, lenght, value, endianness);
 
                         int delta = 0;
 
-                        foreach (var d in data2)
+                        foreach (var d in words)
                         {
                             bool commOk = false;
                             int retryCounter = 0;
                             while (!commOk && retryCounter < Constants.ModbusFailureRetry)
                             {
-                                commOk = WriteSingleRegister((ushort)slaveId, address + delta, d, endi);
+                                commOk = WriteSingleRegister((ushort)slaveId, address + delta, d, endianness);
                                 if (!commOk)
                                 {
                                     IncreaseTempTimeout();
@@ -291,7 +284,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                     int retryCounter = 0;
                     while (!commOk && retryCounter < Constants.ModbusFailureRetry)
                     {
-                        commOk = WriteSingleRegister((ushort)slaveId, Convert.ToInt32(command, 16), 1, endi);
+                        commOk = WriteSingleRegister((ushort)slaveId, Convert.ToInt32(command, 16), 1, endianness);
                         if (!commOk)
                         {
                             IncreaseTempTimeout();
@@ -313,14 +306,14 @@ namespace JALREREN.Electron.Wrapper.Manager
                 //postRequests
                 foreach (var command in data.postRequests)
                 {
-                    WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(command.Key, 16), Convert.ToInt32(command.Value.value, 16), endi);
+                    WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(command.Key, 16), Convert.ToInt32(command.Value.value, 16), endianness);
                 }
 
                 //resetCommands
-                foreach (var beb in data.resetCommands)
+                foreach (var resetCommand in data.resetCommands)
                 {
                     // An entry is skipped only when both its key and its value are empty.
-                    if (!(String.IsNullOrEmpty(beb.Key) && String.IsNullOrEmpty(beb.Value.value)))
+                    if (!(String.IsNullOrEmpty(resetCommand.Key) && String.IsNullOrEmpty(resetCommand.Value.value)))
                     {
                         bool commOk = false;
                         int retryCounter = 0;
@@ -331,12 +324,12 @@ namespace JALREREN.Electron.Wrapper.Manager
                             // exception ends this command's attempts silently.
                             while (!commOk && retryCounter < Constants.ModbusFailureRetry + 4)
                             {
-                                if (beb.Value.only10xFunction)
+                                if (resetCommand.Value.only10xFunction)
                                 {
                                     // Here the value is parsed as decimal and always sent LSW.
                                     // only10xFunction selects function 0x10 (write multiple) with one
                                     // word instead of a single-register write.
-                                    commOk = WriteMultipleRegisters(data.device_address, Convert.ToInt32(beb.Key, 16), new ushort[] { (ushort)Convert.ToInt32(beb.Value.value) }, Constants.Endianness.ENDIANNESS_LSW);
+                                    commOk = WriteMultipleRegisters(data.device_address, Convert.ToInt32(resetCommand.Key, 16), new ushort[] { (ushort)Convert.ToInt32(resetCommand.Value.value) }, Constants.Endianness.ENDIANNESS_LSW);
                                     if (!commOk)
                                     {
                                         IncreaseTempTimeout();
@@ -345,7 +338,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                 }
                                 else
                                 {
-                                    commOk = WriteSingleRegister(data.device_address, Convert.ToInt32(beb.Key, 16), Convert.ToInt32(beb.Value.value), Constants.Endianness.ENDIANNESS_LSW);
+                                    commOk = WriteSingleRegister(data.device_address, Convert.ToInt32(resetCommand.Key, 16), Convert.ToInt32(resetCommand.Value.value), Constants.Endianness.ENDIANNESS_LSW);
                                     if (!commOk)
                                     {
                                         IncreaseTempTimeout();
@@ -369,7 +362,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                 {
                     // Entries flagged with updateProps skip the bulk and per-register paths and are
                     // written one at a time here. Each is followed by a 500 ms pause.
-                    UpdatePropsValue(ref slaveId, elem.Value, endi, data.instanceId);
+                    UpdatePropsValue(ref slaveId, elem.Value, endianness, data.instanceId);
                     Thread.Sleep(500);
                 }
                 //write single address
@@ -379,7 +372,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                 {
                     // The address change runs last because UpdatePropsValue can change slaveId through
                     // ref, and nothing after it should still talk to the old address.
-                    UpdatePropsValue(ref slaveId, elem.Value, endi, data.instanceId);
+                    UpdatePropsValue(ref slaveId, elem.Value, endianness, data.instanceId);
                     Thread.Sleep(500);
                 }
 
@@ -426,8 +419,7 @@ namespace JALREREN.Electron.Wrapper.Manager
         {
             var data = parsedJson.ToObject<ModbusDeviceRequest>();
 
-            string instanceId = data.device_id;
-            Constants.Endianness endi = Utils.GetCurrentEndianness(data.device_endianness);
+            Constants.Endianness endianness = Utils.GetCurrentEndianness(data.device_endianness);
             uint slaveId = Convert.ToUInt32(data.device_address);
 
             uint bulkWriteLength = data.bulkWriteLength != null ? Convert.ToUInt32(data.bulkWriteLength) : 120;
@@ -448,7 +440,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                       where !string.IsNullOrEmpty(p.Value.updateProps) && p.Value.updateProps != "address"
                                       select p))
                 {
-                    UpdatePropsValue(ref slaveId, elem.Value, endi, data.instanceId);
+                    UpdatePropsValue(ref slaveId, elem.Value, endianness, data.instanceId);
                     Thread.Sleep(500);
                 }
                 //write single address
@@ -456,7 +448,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                       where !string.IsNullOrEmpty(p.Value.updateProps) && p.Value.updateProps == "address"
                                       select p))
                 {
-                    UpdatePropsValue(ref slaveId, elem.Value, endi, data.instanceId);
+                    UpdatePropsValue(ref slaveId, elem.Value, endianness, data.instanceId);
                     Thread.Sleep(500);
                 }
 
@@ -470,13 +462,13 @@ namespace JALREREN.Electron.Wrapper.Manager
                     {
                         // Precondition length is parsed as hex, and one register is read when no
                         // length is given.
-                        var conditionValue = ReadHoldingRegisters((ushort)slaveId, (ushort)Convert.ToInt32(pre.Key, 16), pre.Value.length != null ? Convert.ToInt32(pre.Value.length, 16) : 1, endi);
+                        var conditionValue = ReadHoldingRegisters((ushort)slaveId, (ushort)Convert.ToInt32(pre.Key, 16), pre.Value.length != null ? Convert.ToInt32(pre.Value.length, 16) : 1, endianness);
                         if (conditionValue.Key)
                         {
                             preconditions.Add(pre.Key, conditionValue.Value);
                             // The temporary value is written without checking whether the write
                             // succeeded. It is still restored later.
-                            WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(pre.Key, 16), Convert.ToInt32(pre.Value.tempConditionValue, 16), endi);
+                            WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(pre.Key, 16), Convert.ToInt32(pre.Value.tempConditionValue, 16), endianness);
                         }
                     }
                 }
@@ -484,7 +476,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                 //preRequests
                 foreach (var command in data.preRequests)
                 {
-                    WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(command.Key, 16), Convert.ToInt32(command.Value.value, 16), endi);
+                    WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(command.Key, 16), Convert.ToInt32(command.Value.value, 16), endianness);
                 }
 
                 if (bulkWrite)
@@ -518,8 +510,8 @@ namespace JALREREN.Electron.Wrapper.Manager
 
                                 if (range.Key <= address && address <= range.Value)
                                 {
-                                    List<ushort> data2 = PrepareDataToWrite(format, lenght, value, endi);
-                                    bulk.AddRange(data2);
+                                    List<ushort> words = PrepareDataToWrite(format, lenght, value, endianness);
+                                    bulk.AddRange(words);
                                 }
 
                                 currentBulkStart += currentHoldingRegisterLength;
@@ -527,7 +519,7 @@ namespace JALREREN.Electron.Wrapper.Manager
 
                         
                             //write
-                            if (WriteMultipleRegisters((ushort)slaveId, (ushort)startAddress, bulk.ToArray(), endi))
+                            if (WriteMultipleRegisters((ushort)slaveId, (ushort)startAddress, bulk.ToArray(), endianness))
                             {
                                 //shift start
                                 startAddress += length;
@@ -584,17 +576,17 @@ namespace JALREREN.Electron.Wrapper.Manager
                             var format = pair.Value.format;
                             var value = pair.Value.value;
 
-                            List<ushort> data2 = PrepareDataToWrite(format, lenght, value, endi);
+                            List<ushort> words = PrepareDataToWrite(format, lenght, value, endianness);
 
                             int delta = 0;
 
-                            foreach (var d in data2)
+                            foreach (var d in words)
                             {
                                 bool commOk = false;
                                 int retryCounter = 0;
                                 while (!commOk && retryCounter < Constants.ModbusFailureRetry)
                                 {
-                                    commOk = WriteSingleRegister((ushort)slaveId, address + delta, d, endi);
+                                    commOk = WriteSingleRegister((ushort)slaveId, address + delta, d, endianness);
                                     if (!commOk)
                                     {
                                         IncreaseTempTimeout();
@@ -628,14 +620,14 @@ namespace JALREREN.Electron.Wrapper.Manager
                 {                
                     // Saved precondition words are written back with one multi-register write each.
                     // This happens after the data writes and before the post-requests.
-                    WriteMultipleRegisters((ushort)slaveId, (ushort)Convert.ToInt32(pre.Key, 16), pre.Value, endi);
+                    WriteMultipleRegisters((ushort)slaveId, (ushort)Convert.ToInt32(pre.Key, 16), pre.Value, endianness);
                 }
 
                 //postRequests
                 foreach (var command in data.postRequests)
                 {
                     // Post-requests are written once, with hex key and value and no retry.
-                    WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(command.Key, 16), Convert.ToInt32(command.Value.value, 16), endi);
+                    WriteSingleRegister((ushort)slaveId, (ushort)Convert.ToInt32(command.Key, 16), Convert.ToInt32(command.Value.value, 16), endianness);
                 }
 
 

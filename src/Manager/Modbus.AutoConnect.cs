@@ -57,10 +57,10 @@ namespace JALREREN.Electron.Wrapper.Manager
         /// IF result.Count == 0 = Error. 
         /// </returns>
         private List<ushort> PrepareDataToWrite(string currDataFormat, string currDataLenght, string currDataValue, Endianness endianness) {
-            List<ushort> datav = new List<ushort>();
+            List<ushort> words = new List<ushort>();
 
             if (String.IsNullOrEmpty(currDataValue)) {
-                return datav;
+                return words;
             }
 
             // An empty format is treated as INT. An unknown format or length leaves the list
@@ -72,7 +72,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                 var bytes = BitConverter.GetBytes(Utils.GetAddressByStringInt64(currDataValue));
                 if (currDataLenght == null || currDataLenght == "1") {
                     Int16 s = BitConverter.ToInt16(bytes, 0);
-                    datav.Add((UInt16)s);
+                    words.Add((UInt16)s);
                 } else if (currDataLenght == "2") {
                     var bytes32 = BitConverter.GetBytes(BitConverter.ToInt32(bytes, 0)); //Siempre es menor del valor máximo
                     byte b0 = bytes32[0];
@@ -85,11 +85,11 @@ namespace JALREREN.Electron.Wrapper.Manager
                     int i0 = b0 + b1 * 256;
                     int i1 = b2 + b3 * 256;
                     if (endianness == Endianness.ENDIANNESS_MSW) {
-                        datav.Add((ushort)i1);
-                        datav.Add((ushort)i0);
+                        words.Add((ushort)i1);
+                        words.Add((ushort)i0);
                      } else {
-                        datav.Add((ushort)i0);
-                        datav.Add((ushort)i1);
+                        words.Add((ushort)i0);
+                        words.Add((ushort)i1);
                     }
                 } else if (currDataLenght == "4") {
                     var bytes64 = BitConverter.GetBytes(BitConverter.ToInt64(bytes, 0));//Siempre es menor del valor máximo
@@ -110,22 +110,22 @@ namespace JALREREN.Electron.Wrapper.Manager
                     // MSW reverses all four words, so the highest word is sent first; any other
                     // order sends the lowest word first.
                     if (endianness == Endianness.ENDIANNESS_MSW) {
-                        datav.Add((ushort)i3);
-                        datav.Add((ushort)i2);
-                        datav.Add((ushort)i1);
-                        datav.Add((ushort)i0);
+                        words.Add((ushort)i3);
+                        words.Add((ushort)i2);
+                        words.Add((ushort)i1);
+                        words.Add((ushort)i0);
                      } else {
-                        datav.Add((ushort)i0);
-                        datav.Add((ushort)i1);
-                        datav.Add((ushort)i2);
-                        datav.Add((ushort)i3);
+                        words.Add((ushort)i0);
+                        words.Add((ushort)i1);
+                        words.Add((ushort)i2);
+                        words.Add((ushort)i3);
                     }
                 }
             } else if (currDataFormat == "UINT") {
                 var bytes = BitConverter.GetBytes(Utils.GetAddressByStringInt64(currDataValue));
                 if (currDataLenght == null || currDataLenght == "1") {
                     UInt16 s = BitConverter.ToUInt16(bytes, 0);
-                    datav.Add(s);
+                    words.Add(s);
                 } else if (currDataLenght == "2") {
                     var bytes32 = BitConverter.GetBytes(BitConverter.ToUInt32(bytes, 0)); //Siempre es menor del valor máximo
                     byte b0 = bytes32[0];
@@ -136,11 +136,11 @@ namespace JALREREN.Electron.Wrapper.Manager
                     int i0 = b0 + b1 * 256;
                     int i1 = b2 + b3 * 256;
                     if (endianness == Endianness.ENDIANNESS_MSW) {
-                        datav.Add((ushort)i1);
-                        datav.Add((ushort)i0);
+                        words.Add((ushort)i1);
+                        words.Add((ushort)i0);
                     } else {
-                        datav.Add((ushort)i0);
-                        datav.Add((ushort)i1);
+                        words.Add((ushort)i0);
+                        words.Add((ushort)i1);
                     }
                 } else if (currDataLenght == "4") {
                     var bytes64 = BitConverter.GetBytes(BitConverter.ToUInt64(bytes, 0)); //Siempre es menor del valor máximo
@@ -159,15 +159,15 @@ namespace JALREREN.Electron.Wrapper.Manager
                     int i3 = b6 + b7 * 256;
 
                     if (endianness == Endianness.ENDIANNESS_MSW) {
-                        datav.Add((ushort)i3);
-                        datav.Add((ushort)i2);
-                        datav.Add((ushort)i1);
-                        datav.Add((ushort)i0); 
+                        words.Add((ushort)i3);
+                        words.Add((ushort)i2);
+                        words.Add((ushort)i1);
+                        words.Add((ushort)i0); 
                     } else {
-                        datav.Add((ushort)i0);
-                        datav.Add((ushort)i1);
-                        datav.Add((ushort)i2);
-                        datav.Add((ushort)i3);
+                        words.Add((ushort)i0);
+                        words.Add((ushort)i1);
+                        words.Add((ushort)i2);
+                        words.Add((ushort)i3);
                     }
                 }
             } else if (currDataFormat == "FLOAT") {
@@ -186,15 +186,15 @@ namespace JALREREN.Electron.Wrapper.Manager
                 // For floats, MSB order also puts the high word first. Integer lengths only check
                 // for MSW, so MSB leaves integers low word first.
                 if (endianness == Endianness.ENDIANNESS_MSW || endianness == Endianness.ENDIANNESS_MSB) {
-                    datav.Add((ushort)i1);
-                    datav.Add((ushort)i0);
+                    words.Add((ushort)i1);
+                    words.Add((ushort)i0);
                 } else {
-                    datav.Add((ushort)i0);
-                    datav.Add((ushort)i1);
+                    words.Add((ushort)i0);
+                    words.Add((ushort)i1);
                 }
             }
 
-            return datav;
+            return words;
         }
 
         #region Autoconnection
@@ -262,20 +262,20 @@ namespace JALREREN.Electron.Wrapper.Manager
                                                 // Once one is found, only the setting equal to the
                                                 // current connection passes, so the scan stays on
                                                 // the settings that gave the first match.
-                                                if (ConnectionData == null || connectedDevices == 0 || CheckCurrentConnectionDataIsEquals(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 1, 247, 300)) {
+                                                if (ConnectionData == null || connectedDevices == 0 || CheckCurrentConnectionDataIsEquals(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 1, 247, (int)CM_Timeouts.AUTOSCAN_RESPONSE_TIMEOUT_MS)) {
                                                     /* First, we are in generic/UWPB mode, we need to close current connection in order to create a new one right away */
                                                     CloseCurrentConnection();
                                                     /* Second, if it is equal, we keep de initial instance (So current ConnectionData instance) */
-                                                    SaveAndCreateCurrentConnectionData(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 1, 247, 300); // Creating Connection
+                                                    SaveAndCreateCurrentConnectionData(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 1, 247, (int)CM_Timeouts.AUTOSCAN_RESPONSE_TIMEOUT_MS); // Creating Connection
                                                     for (int i = 1; i <= 10; i++) {
                                                         if (IsInAutoConnection) {
                                                             // Addresses are grouped in blocks of ten: outer pass
                                                             // j covers i + 10*j, so j = 0 gives 1..10 and j = 25
                                                             // gives 251..260, of which only 251..260 are dropped
                                                             // by the 247 cap below.
-                                                            int photocellAddress = i + 10 * j;
-                                                            if (photocellAddress <= 247) {
-                                                                FoundModbusDevice(photocellAddress, 11, 1, Endianness.ENDIANNESS_DONTCARE, ref connectedDevices, true, null, false);
+                                                            int probeAddress = i + 10 * j;
+                                                            if (probeAddress <= 247) {
+                                                                FoundModbusDevice(probeAddress, 11, 1, Endianness.ENDIANNESS_DONTCARE, ref connectedDevices, true, null, false);
                                                                 // Each probed address adds 0.01, so the value grows
                                                                 // slowly during the scan and is forced to 100 at the
                                                                 // end regardless of how many steps ran.
@@ -284,7 +284,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                                                 // not the settings of a found device; they are set
                                                                 // after the probe, so they lag by one while a probe
                                                                 // is in progress.
-                                                                AutoReadAddress = photocellAddress;
+                                                                AutoReadAddress = probeAddress;
                                                                 AutoBaud = auxBaud;
                                                                 AutoParity = pair.Key;
                                                                 AutoStopBits = pair.Value;
@@ -303,9 +303,9 @@ namespace JALREREN.Electron.Wrapper.Manager
                             // The address range 255..255 here differs from 1..247 elsewhere, so
                             // switching from another mode never matches the saved connection and
                             // always forces a fresh one.
-                            if (ConnectionData == null || connectedDevices == 0 || CheckCurrentConnectionDataIsEquals(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 255, 255, 300)) { // e.g.: we change from 3 to 50, the last connection was set, so we have to clean it and start again
+                            if (ConnectionData == null || connectedDevices == 0 || CheckCurrentConnectionDataIsEquals(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 255, 255, (int)CM_Timeouts.AUTOSCAN_RESPONSE_TIMEOUT_MS)) { // e.g.: we change from 3 to 50, the last connection was set, so we have to clean it and start again
                                 CloseCurrentConnection();
-                                SaveAndCreateCurrentConnectionData(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 255, 255, 300); // Creating Connection
+                                SaveAndCreateCurrentConnectionData(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 255, 255, (int)CM_Timeouts.AUTOSCAN_RESPONSE_TIMEOUT_MS); // Creating Connection
                                 // Address 255 is probed once with three retries instead of a full
                                 // range scan; retries go back to 1 afterwards so later reads on
                                 // this connection are not slowed.
@@ -330,20 +330,20 @@ namespace JALREREN.Electron.Wrapper.Manager
                         KeyValuePair<string, int> pair = new KeyValuePair<string, int>("N", 1);
                         // This mode uses a single fixed setting, 115200 baud, no parity, one stop
                         // bit, and scans every address 1..247 on it.
-                        if (ConnectionData == null || connectedDevices == 0 || CheckCurrentConnectionDataIsEquals(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 1, 247, 300)) { // e.g.: we change from 3 to 50, the last connection was set, so we have to clean it and start again
+                        if (ConnectionData == null || connectedDevices == 0 || CheckCurrentConnectionDataIsEquals(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 1, 247, (int)CM_Timeouts.AUTOSCAN_RESPONSE_TIMEOUT_MS)) { // e.g.: we change from 3 to 50, the last connection was set, so we have to clean it and start again
                             CloseCurrentConnection();
-                            SaveAndCreateCurrentConnectionData(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 1, 247, 300); // Creating Connection
+                            SaveAndCreateCurrentConnectionData(comPort, 502, auxBaud, pair.Key, 8, pair.Value, 1, 247, (int)CM_Timeouts.AUTOSCAN_RESPONSE_TIMEOUT_MS); // Creating Connection
                             for (int i = 1; i <= 247; i++) {
                                 if (IsInAutoConnection) {
-                                    int photocellAddress = i;
-                                    if (photocellAddress <= 247) {
-                                        FoundModbusDevice(photocellAddress, 11, 1, Endianness.ENDIANNESS_DONTCARE, ref connectedDevices, true, null, false);
+                                    int probeAddress = i;
+                                    if (probeAddress <= 247) {
+                                        FoundModbusDevice(probeAddress, 11, 1, Endianness.ENDIANNESS_DONTCARE, ref connectedDevices, true, null, false);
                                         AutoDiscoveryPercentage += 0.01;
-                                        AutoReadAddress = photocellAddress;
+                                        AutoReadAddress = probeAddress;
                                         AutoBaud = auxBaud;
                                         AutoParity = pair.Key;
                                         AutoStopBits = pair.Value;
-                                        Console.WriteLine("readAdd: " + photocellAddress + " - " + auxBaud + " - " + pair.Key + " - " + pair.Value + " - FOUND DEVICES: " + connectedDevices);
+                                        Console.WriteLine("readAdd: " + probeAddress + " - " + auxBaud + " - " + pair.Key + " - " + pair.Value + " - FOUND DEVICES: " + connectedDevices);
                                     }
                                 }
                             }

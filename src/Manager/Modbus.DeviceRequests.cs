@@ -40,7 +40,7 @@ namespace JALREREN.Electron.Wrapper.Manager
             }
 
 
-            ModbusConnection.CreateConnectionState ccs = ConnectionData.CreateConnection();
+            ModbusConnection.CreateConnectionState connectState = ConnectionData.CreateConnection();
             // A UWP bridge in RTU mode has its serial parameters written after the connection is
             // created, whatever CreateConnection returned.
             if (ConnectionData is ModbusConnection.ConnectionUWPBridgeRTU)
@@ -55,7 +55,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                     );
             }
 
-            if (ccs == ModbusConnection.CreateConnectionState.OK)
+            if (connectState == ModbusConnection.CreateConnectionState.OK)
             {
                 // IsConnected is called only when creation reported OK.
                 ConnectionData.IsConnected();
@@ -94,14 +94,13 @@ namespace JALREREN.Electron.Wrapper.Manager
         internal void DeviceReadValues(ref QueryCallback result, JObject parsedJson)
         {
             ModbusDeviceRequest modbusDeviceRequest = parsedJson.ToObject<ModbusDeviceRequest>();
-            var deviceID = modbusDeviceRequest.device_id;
             Constants.Endianness deviceEndianness = Utils.GetCurrentEndianness(modbusDeviceRequest.device_endianness);
             uint deviceAddress = Convert.ToUInt32(modbusDeviceRequest.device_address);
             List<ModbusResponseItem> response = new List<ModbusResponseItem>();
             LockResource("DeviceReadValues");
             try
             {
-                Dictionary<string, ushort[]> rilevazioni_temp_dehu = new Dictionary<string, ushort[]>();
+                Dictionary<string, ushort[]> scaleFactorReadings = new Dictionary<string, ushort[]>();
                 foreach (var item in modbusDeviceRequest.registers)
                 {
                     // The length is parsed as hexadecimal, while the format branches below compare the
@@ -109,18 +108,18 @@ namespace JALREREN.Electron.Wrapper.Manager
                     int length = item.Value.length != null ? Convert.ToInt32(item.Value.length, 16) : 1;
                     KeyValuePair<bool, ushort[]> readValues;
                     //controllo richiesta già effettuata sullo stesso address
-                    if (rilevazioni_temp_dehu.ContainsKey(item.Value.address))
+                    if (scaleFactorReadings.ContainsKey(item.Value.address))
                     {
-                        readValues = new KeyValuePair<bool, ushort[]>(true, rilevazioni_temp_dehu[item.Value.address]);
+                        readValues = new KeyValuePair<bool, ushort[]>(true, scaleFactorReadings[item.Value.address]);
                     }
                     else
                     {
                         readValues = ReadHoldingRegisters((ushort)deviceAddress, (ushort)Convert.ToInt32(item.Value.address, 16), (ushort)length, deviceEndianness);
                     }
                     //memorizzo rilevazione con scalefactor
-                    if (readValues.Key && item.Key.Contains(".scaleFactor") && !rilevazioni_temp_dehu.ContainsKey(item.Value.address))
+                    if (readValues.Key && item.Key.Contains(".scaleFactor") && !scaleFactorReadings.ContainsKey(item.Value.address))
                     {
-                        rilevazioni_temp_dehu.Add(item.Value.address, readValues.Value);
+                        scaleFactorReadings.Add(item.Value.address, readValues.Value);
                     }
                     int addressDec = DeviceParameters.Utils.GetAddressByStringInt32(item.Value.address);
                     if (readValues.Key && readValues.Value.Length > 0)
@@ -538,7 +537,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                 int address = data.device_address;
                 if (ConnectionData is ModbusConnection.ConnectionTCP)
                 {
-                    ModbusConnection.ConnectionTCP databack = ConnectionData as ModbusConnection.ConnectionTCP;
+                    ModbusConnection.ConnectionTCP tcpConnection = ConnectionData as ModbusConnection.ConnectionTCP;
                     // The link is destroyed before any property changes, so the new IP or address
                     // is used by the CreateConnection call below.
                     ConnectionData.DestroyConnection();
@@ -548,7 +547,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                         string value = keyValue.Value.ToString();
                         if (String.Compare(key, "address") == 0)
                         {
-                            int addressToUpdate = int.Parse(value.ToString());
+                            int addressToUpdate = int.Parse(value);
                             // If the address update fails, an error is set and the old address is
                             // kept; the loop goes on with the other properties.
                             if (!Connection.GetInstance().UpdateDeviceAddress((uint)address, addressToUpdate))
@@ -563,7 +562,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                         else
                         if (String.Compare(key, "ipaddresstoupdate") == 0)
                         {
-                            databack.IpAddress = value.ToString();
+                            tcpConnection.IpAddress = value;
                         }
                     }
                     // There is a one-second pause before reconnecting. The device list is cleared
@@ -580,7 +579,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                 else
                 if (ConnectionData is ModbusConnection.ConnectionRTU)
                 {
-                    ModbusConnection.ConnectionRTU databack = ConnectionData as ModbusConnection.ConnectionRTU;
+                    ModbusConnection.ConnectionRTU rtuConnection = ConnectionData as ModbusConnection.ConnectionRTU;
                     ConnectionData.DestroyConnection();
                     foreach (KeyValuePair<String, JToken> keyValue in updatingProps)
                     {
@@ -588,7 +587,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                         string value = keyValue.Value.ToString();
                         if (String.Compare(key, "address") == 0)
                         {
-                            int addressToUpdate = int.Parse(value.ToString());
+                            int addressToUpdate = int.Parse(value);
                             if (!Connection.GetInstance().UpdateDeviceAddress((uint)address, addressToUpdate, true))
                             {
                                 result.SetError(QueryCallback.CodeEnum.Error, "Failed updating device's address");
@@ -598,18 +597,18 @@ namespace JALREREN.Electron.Wrapper.Manager
                         else
                         if (String.Compare(key, "baudRate") == 0)
                         {
-                            databack.Baud = int.Parse(value.ToString());
+                            rtuConnection.Baud = int.Parse(value);
                         }
                         else
                         if (String.Compare(key, "parity") == 0)
                         {
                             // Any parity value other than the "no" label maps to even parity.
-                            databack.Parity = String.Compare(value, "conf.connection.parity.no") == 0 ? "N" : "E";
+                            rtuConnection.Parity = String.Compare(value, "conf.connection.parity.no") == 0 ? "N" : "E";
                         }
                         else
                         if (String.Compare(key, "stopBit") == 0)
                         {
-                            databack.StopBits = int.Parse(value.ToString());
+                            rtuConnection.StopBits = int.Parse(value);
                         }
                     }
                     System.Threading.Thread.Sleep(1000);

@@ -34,16 +34,16 @@ namespace JALREREN.Electron.Wrapper.Manager
 				{
 					Status = ModbusConnectStatusEnum.Initializing,
 					Progress = 0,
-					FoundedDevices = new int?(this.FoundDevice),
+					FoundedDevices = this.FoundDevice,
 					Port = modbusConnectUwpBridgeTCP.ipPort
 				};
-				TCPAddressLooper tcpaddressLooper = new TCPAddressLooper(modbusConnectUwpBridgeTCP.port, modbusConnectUwpBridgeTCP.portTo, modbusConnectUwpBridgeTCP.min_address, modbusConnectUwpBridgeTCP.max_address);
+				TCPAddressLooper tcpAddressLooper = new TCPAddressLooper(modbusConnectUwpBridgeTCP.port, modbusConnectUwpBridgeTCP.portTo, modbusConnectUwpBridgeTCP.min_address, modbusConnectUwpBridgeTCP.max_address);
 				// Primes the looper so AddressMin and the first IP are valid before the initial
 				// status is sent.
-				tcpaddressLooper.GetNext();
-				modbusConnectStatusTCP.Address = new int?(tcpaddressLooper.AddressMin);
-				modbusConnectStatusTCP.MaxIpAddress = tcpaddressLooper.IpMax.ToString();
-				modbusConnectStatusTCP.MinIpAddress = tcpaddressLooper.IpMin.ToString();
+				tcpAddressLooper.GetNext();
+				modbusConnectStatusTCP.Address = tcpAddressLooper.AddressMin;
+				modbusConnectStatusTCP.MaxIpAddress = tcpAddressLooper.IpMax.ToString();
+				modbusConnectStatusTCP.MinIpAddress = tcpAddressLooper.IpMin.ToString();
 				queryCallback.Success = JsonConvert.SerializeObject(modbusConnectStatusTCP);
 				object modbusConnectPayload = this.ModbusConnectPayload;
 				if (modbusConnectPayload != null)
@@ -60,14 +60,13 @@ namespace JALREREN.Electron.Wrapper.Manager
 					connectionUWPBridgeTCP = new ConnectionUWPBridgeTCP(modbusConnectUwpBridgeTCP.bridgeDevice.IpAddress, (uint)modbusConnectUwpBridgeTCP.uwpUserPort, modbusConnectUwpBridgeTCP.password);
 				}
 				modbusConnectStatusTCP.Status = ModbusConnectStatusEnum.Scanning;
-				object modbusConnectPayload2;
 				// The scan ends when the looper has no more IP addresses, which shows as a null or
 				// empty string.
-				while (!string.IsNullOrEmpty(tcpaddressLooper.GetLoppingIpAddress()))
+				while (!string.IsNullOrEmpty(tcpAddressLooper.GetLoopingIpAddress()))
 				{
 					// When the target is not a gateway, the address is fixed at 255 instead of the
 					// looper's current address.
-					modbusConnectUwpBridgeTCP.address = (modbusConnectUwpBridgeTCP.isGateway ? tcpaddressLooper.GetLoppingAddress() : 255);
+					modbusConnectUwpBridgeTCP.address = (modbusConnectUwpBridgeTCP.isGateway ? tcpAddressLooper.GetLoopingAddress() : 255);
 					// Abort is polled once per address. The flag is reset so the next scan starts
 					// clean, and the method returns with no final callback and no database writes.
 					if (this.AbortModbusConnect_UwpBridge)
@@ -85,10 +84,10 @@ namespace JALREREN.Electron.Wrapper.Manager
 					{
 						break;
 					}
-					CreateConnectionState creteTCPConnectState = connectionUWPBridgeTCP.SwitchToNewDevice(tcpaddressLooper.GetLoppingIpAddress(), modbusConnectUwpBridgeTCP.ipPort, tcpaddressLooper.GetLoppingAddress(), tcpaddressLooper.GetLoppingAddress(), "@", 0, modbusConnectUwpBridgeTCP.timeout);
-					if (creteTCPConnectState != CreateConnectionState.OK)
+					CreateConnectionState connectState = connectionUWPBridgeTCP.SwitchToNewDevice(tcpAddressLooper.GetLoopingIpAddress(), modbusConnectUwpBridgeTCP.ipPort, tcpAddressLooper.GetLoopingAddress(), tcpAddressLooper.GetLoopingAddress(), "@", 0, modbusConnectUwpBridgeTCP.timeout);
+					if (connectState != CreateConnectionState.OK)
 					{
-						switch (creteTCPConnectState)
+						switch (connectState)
 						{
 						// These three states end the whole scan with a matching status and no
 						// database writes. Any other non-OK state just moves on to the next
@@ -96,8 +95,8 @@ namespace JALREREN.Electron.Wrapper.Manager
 						case CreateConnectionState.Unauthorized:
 						case CreateConnectionState.Unavailable:
 						case CreateConnectionState.BridgeBusy:
-							modbusConnectStatusTCP.Progress = (int)tcpaddressLooper.LoopProgress();
-							switch (creteTCPConnectState)
+							modbusConnectStatusTCP.Progress = (int)tcpAddressLooper.LoopProgress();
+							switch (connectState)
 							{
 							case CreateConnectionState.Unauthorized:
 								modbusConnectStatusTCP.Status = ModbusConnectStatusEnum.Unauthorized;
@@ -110,10 +109,10 @@ namespace JALREREN.Electron.Wrapper.Manager
 								break;
 							}
 							queryCallback.Success = JsonConvert.SerializeObject(modbusConnectStatusTCP);
-							modbusConnectPayload2 = this.ModbusConnectPayload;
-							if (modbusConnectPayload2 != null)
+							modbusConnectPayload = this.ModbusConnectPayload;
+							if (modbusConnectPayload != null)
 							{
-								((dynamic)modbusConnectPayload2).Invoke(queryCallback);
+								((dynamic)modbusConnectPayload).Invoke(queryCallback);
 							}
 							return;
 						}
@@ -127,15 +126,15 @@ namespace JALREREN.Electron.Wrapper.Manager
 						this.FoundDevice = foundDevices;
 						this.WaitForResource();
 						this.ConnectionData = connectionUWPBridgeTCP;
-						this.FoundModbusDevice(modbusConnectUwpBridgeTCP.address, 11, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, tcpaddressLooper.GetLoppingIpAddress(), false);
+						this.FoundModbusDevice(modbusConnectUwpBridgeTCP.address, 11, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, tcpAddressLooper.GetLoopingIpAddress(), false);
 						if (this.FoundDevice < foundDevices)
 						{
 							devices.Add(new JALREREN.Electron.Wrapper.Database.Device
 							{
 								DeviceTypeID = DeviceTypeIDEnum.Bridged_UWP_Device,
-								BridgeID = new int?(modbusConnectUwpBridgeTCP.bridgeDevice.ID),
-								Address = tcpaddressLooper.GetLoppingAddress(),
-								Port = tcpaddressLooper.GetLoppingIpAddress(),
+								BridgeID = modbusConnectUwpBridgeTCP.bridgeDevice.ID,
+								Address = tcpAddressLooper.GetLoopingAddress(),
+								Port = tcpAddressLooper.GetLoopingIpAddress(),
 								Speed = modbusConnectUwpBridgeTCP.ipPort,
 								Parity = null,
 								StopBits = null,
@@ -150,24 +149,24 @@ namespace JALREREN.Electron.Wrapper.Manager
 						// against the new total.
 						this.FoundDevice = foundDevices;
 					}
-					modbusConnectStatusTCP.CurrentIpAddress = tcpaddressLooper.GetLoppingIpAddress();
-					modbusConnectStatusTCP.Address = new int?(tcpaddressLooper.GetLoppingAddress());
-					modbusConnectStatusTCP.FoundedDevices = new int?(this.FoundDevice);
-					modbusConnectStatusTCP.Progress = (int)tcpaddressLooper.LoopProgress();
+					modbusConnectStatusTCP.CurrentIpAddress = tcpAddressLooper.GetLoopingIpAddress();
+					modbusConnectStatusTCP.Address = tcpAddressLooper.GetLoopingAddress();
+					modbusConnectStatusTCP.FoundedDevices = this.FoundDevice;
+					modbusConnectStatusTCP.Progress = (int)tcpAddressLooper.LoopProgress();
 					queryCallback.Success = JsonConvert.SerializeObject(modbusConnectStatusTCP);
-					modbusConnectPayload2 = this.ModbusConnectPayload;
-					if (modbusConnectPayload2 != null)
+					modbusConnectPayload = this.ModbusConnectPayload;
+					if (modbusConnectPayload != null)
 					{
-						((dynamic)modbusConnectPayload2).Invoke(queryCallback);
+						((dynamic)modbusConnectPayload).Invoke(queryCallback);
 					}
-					tcpaddressLooper.GetNext();
+					tcpAddressLooper.GetNext();
 				}
 				// Every stored device of this bridge is deleted whenever StoreBridge succeeds,
 				// even when this scan found nothing. Rows from this scan are inserted later, so
 				// they survive the delete.
 				if (modbusConnectUwpBridgeTCP.bridgeDevice.StoreBridge())
 				{
-					bridgeId = new int?(modbusConnectUwpBridgeTCP.bridgeDevice.ID);
+					bridgeId = modbusConnectUwpBridgeTCP.bridgeDevice.ID;
 					if (bridgeId.HasValue && bridgeId.Value > 0)
 					{
 						JALREREN.Electron.Wrapper.Database.Device.DeleteByBridgeConnection(bridgeId.Value);
@@ -197,14 +196,14 @@ namespace JALREREN.Electron.Wrapper.Manager
 				{
 					connection.SaveConnection();
 				}
-				modbusConnectStatusTCP.Progress = (int)tcpaddressLooper.LoopProgress();
+				modbusConnectStatusTCP.Progress = (int)tcpAddressLooper.LoopProgress();
 				modbusConnectStatusTCP.Status = ModbusConnectStatusEnum.ScanCompleted;
-				modbusConnectStatusTCP.ConnectionId = new int?(connection.ID);
+				modbusConnectStatusTCP.ConnectionId = connection.ID;
 				queryCallback.Success = JsonConvert.SerializeObject(modbusConnectStatusTCP);
-				modbusConnectPayload2 = this.ModbusConnectPayload;
-				if (modbusConnectPayload2 != null)
+				modbusConnectPayload = this.ModbusConnectPayload;
+				if (modbusConnectPayload != null)
 				{
-					((dynamic)modbusConnectPayload2).Invoke(queryCallback);
+					((dynamic)modbusConnectPayload).Invoke(queryCallback);
 				}
 			}
 			else
@@ -214,24 +213,24 @@ namespace JALREREN.Electron.Wrapper.Manager
 				{
 					Status = ModbusConnectStatusEnum.Initializing,
 					Progress = 0,
-					FoundedDevices = new int?(this.FoundDevice),
-					Address = new int?(Math.Min(modbusConnectUwpBridgeRTU.min_address, modbusConnectUwpBridgeRTU.max_address)),
+					FoundedDevices = this.FoundDevice,
+					Address = Math.Min(modbusConnectUwpBridgeRTU.min_address, modbusConnectUwpBridgeRTU.max_address),
 					Port = modbusConnectUwpBridgeRTU.port,
-					BaudRate = new int?(modbusConnectUwpBridgeRTU.baud_rate),
+					BaudRate = modbusConnectUwpBridgeRTU.baud_rate,
 					Parity = modbusConnectUwpBridgeRTU.parity,
-					StopBits = new int?(modbusConnectUwpBridgeRTU.stop_bits)
+					StopBits = modbusConnectUwpBridgeRTU.stop_bits
 				};
 				// Swapped bounds are accepted. With min_address 10 and max_address 3, addresses 3
 				// through 10 are scanned.
 				int minAddress = Math.Min(modbusConnectUwpBridgeRTU.min_address, modbusConnectUwpBridgeRTU.max_address);
 				int maxAddress = Math.Max(modbusConnectUwpBridgeRTU.min_address, modbusConnectUwpBridgeRTU.max_address);
 				int address = minAddress;
-				modbusConnectStatusRTU.Address = new int?(address);
+				modbusConnectStatusRTU.Address = address;
 				queryCallback.Success = JsonConvert.SerializeObject(modbusConnectStatusRTU);
-				object modbusConnectPayload3 = this.ModbusConnectPayload;
-				if (modbusConnectPayload3 != null)
+				object modbusConnectPayload = this.ModbusConnectPayload;
+				if (modbusConnectPayload != null)
 				{
-					((dynamic)modbusConnectPayload3).Invoke(queryCallback);
+					((dynamic)modbusConnectPayload).Invoke(queryCallback);
 				}
 				ConnectionUWPBridgeRTU connectionUWPBridgeRTU;
 				if (this.ConnectionData is ConnectionUWPBridgeRTU)
@@ -258,16 +257,16 @@ namespace JALREREN.Electron.Wrapper.Manager
 					{
 						break;
 					}
-					CreateConnectionState creteTCPConnectState2 = connectionUWPBridgeRTU.SwitchToNewDevice(modbusConnectUwpBridgeRTU.port, modbusConnectUwpBridgeRTU.baud_rate, address, address, modbusConnectUwpBridgeRTU.parity, modbusConnectUwpBridgeRTU.stop_bits, modbusConnectUwpBridgeRTU.timeout);
-					if (creteTCPConnectState2 != CreateConnectionState.OK)
+					CreateConnectionState connectState = connectionUWPBridgeRTU.SwitchToNewDevice(modbusConnectUwpBridgeRTU.port, modbusConnectUwpBridgeRTU.baud_rate, address, address, modbusConnectUwpBridgeRTU.parity, modbusConnectUwpBridgeRTU.stop_bits, modbusConnectUwpBridgeRTU.timeout);
+					if (connectState != CreateConnectionState.OK)
 					{
-						switch (creteTCPConnectState2)
+						switch (connectState)
 						{
 						case CreateConnectionState.Unauthorized:
 						case CreateConnectionState.Unavailable:
 						case CreateConnectionState.BridgeBusy:
-							modbusConnectStatusRTU.Progress = (int)Utils.GetProgress(maxAddress, minAddress, new int?(address));
-							switch (creteTCPConnectState2)
+							modbusConnectStatusRTU.Progress = (int)Utils.GetProgress(maxAddress, minAddress, address);
+							switch (connectState)
 							{
 							case CreateConnectionState.Unauthorized:
 								modbusConnectStatusRTU.Status = ModbusConnectStatusEnum.Unauthorized;
@@ -280,10 +279,10 @@ namespace JALREREN.Electron.Wrapper.Manager
 								break;
 							}
 							queryCallback.Success = JsonConvert.SerializeObject(modbusConnectStatusRTU);
-							modbusConnectPayload3 = this.ModbusConnectPayload;
-							if (modbusConnectPayload3 != null)
+							modbusConnectPayload = this.ModbusConnectPayload;
+							if (modbusConnectPayload != null)
 							{
-								((dynamic)modbusConnectPayload3).Invoke(queryCallback);
+								((dynamic)modbusConnectPayload).Invoke(queryCallback);
 							}
 							return;
 						}
@@ -303,32 +302,32 @@ namespace JALREREN.Electron.Wrapper.Manager
 							devices.Add(new JALREREN.Electron.Wrapper.Database.Device
 							{
 								DeviceTypeID = DeviceTypeIDEnum.Bridged_UWP_Device,
-								BridgeID = new int?(modbusConnectUwpBridgeRTU.bridgeDevice.ID),
+								BridgeID = modbusConnectUwpBridgeRTU.bridgeDevice.ID,
 								Address = address,
 								Port = modbusConnectUwpBridgeRTU.port,
 								Speed = modbusConnectUwpBridgeRTU.baud_rate,
 								Parity = modbusConnectUwpBridgeRTU.parity,
-								StopBits = new int?(modbusConnectUwpBridgeRTU.stop_bits),
+								StopBits = modbusConnectUwpBridgeRTU.stop_bits,
 								Timeout = modbusConnectUwpBridgeRTU.timeout
 							});
 							deviceLinks.Add(new KeyValuePair<ConnectedDevice, JALREREN.Electron.Wrapper.Database.Device>(this.ConDevice.ConnectedDevices.Last<ConnectedDevice>(), devices.Last<JALREREN.Electron.Wrapper.Database.Device>()));
 						}
 						this.FoundDevice = foundDevices;
 					}
-					modbusConnectStatusRTU.Address = new int?(address);
-					modbusConnectStatusRTU.FoundedDevices = new int?(this.FoundDevice);
-					modbusConnectStatusRTU.Progress = (int)Utils.GetProgress(maxAddress, minAddress, new int?(address));
+					modbusConnectStatusRTU.Address = address;
+					modbusConnectStatusRTU.FoundedDevices = this.FoundDevice;
+					modbusConnectStatusRTU.Progress = (int)Utils.GetProgress(maxAddress, minAddress, address);
 					queryCallback.Success = JsonConvert.SerializeObject(modbusConnectStatusRTU);
-					modbusConnectPayload3 = this.ModbusConnectPayload;
-					if (modbusConnectPayload3 != null)
+					modbusConnectPayload = this.ModbusConnectPayload;
+					if (modbusConnectPayload != null)
 					{
-						((dynamic)modbusConnectPayload3).Invoke(queryCallback);
+						((dynamic)modbusConnectPayload).Invoke(queryCallback);
 					}
 					address++;
 				}
 				if (modbusConnectUwpBridgeRTU.bridgeDevice.StoreBridge())
 				{
-					bridgeId = new int?(modbusConnectUwpBridgeRTU.bridgeDevice.ID);
+					bridgeId = modbusConnectUwpBridgeRTU.bridgeDevice.ID;
 					if (bridgeId.HasValue && bridgeId.Value > 0)
 					{
 						JALREREN.Electron.Wrapper.Database.Device.DeleteByBridgeConnection(bridgeId.Value);
@@ -358,12 +357,12 @@ namespace JALREREN.Electron.Wrapper.Manager
 				// progress.
 				modbusConnectStatusRTU.Progress = 100;
 				modbusConnectStatusRTU.Status = ModbusConnectStatusEnum.ScanCompleted;
-				modbusConnectStatusRTU.ConnectionId = new int?(connection.ID);
+				modbusConnectStatusRTU.ConnectionId = connection.ID;
 				queryCallback.Success = JsonConvert.SerializeObject(modbusConnectStatusRTU);
-				modbusConnectPayload3 = this.ModbusConnectPayload;
-				if (modbusConnectPayload3 != null)
+				modbusConnectPayload = this.ModbusConnectPayload;
+				if (modbusConnectPayload != null)
 				{
-					((dynamic)modbusConnectPayload3).Invoke(queryCallback);
+					((dynamic)modbusConnectPayload).Invoke(queryCallback);
 				}
 			}
 			// The devices get the connection ID and bridge ID before insertion. Links are updated
@@ -372,7 +371,7 @@ namespace JALREREN.Electron.Wrapper.Manager
 			{
 				foreach (JALREREN.Electron.Wrapper.Database.Device value in devices)
 				{
-					value.ConnectionID = new int?(connection.ID);
+					value.ConnectionID = connection.ID;
 					value.BridgeID = bridgeId;
 					value.InsertDevice();
 				}
@@ -419,67 +418,67 @@ namespace JALREREN.Electron.Wrapper.Manager
 		/// </summary>
 		private bool ModbusWriteUwpRtuParameters(int slaveId, int baudRate, string parity, int stopBits, int timeout, string port)
 		{
-			uint bytesPerSecond;
+			uint baudRateCode;
 			// Maps a baud rate to its index code. Any rate not listed falls back to the code used
 			// for 9600.
 			switch (baudRate)
 			{
 			case 110:
-				bytesPerSecond = 0U;
+				baudRateCode = 0U;
 				break;
 			case 150:
-				bytesPerSecond = 1U;
+				baudRateCode = 1U;
 				break;
 			case 300:
-				bytesPerSecond = 2U;
+				baudRateCode = 2U;
 				break;
 			case 600:
-				bytesPerSecond = 3U;
+				baudRateCode = 3U;
 				break;
 			case 1200:
-				bytesPerSecond = 4U;
+				baudRateCode = 4U;
 				break;
 			case 2400:
-				bytesPerSecond = 5U;
+				baudRateCode = 5U;
 				break;
 			case 4800:
-				bytesPerSecond = 6U;
+				baudRateCode = 6U;
 				break;
 			case 9600:
-				bytesPerSecond = 7U;
+				baudRateCode = 7U;
 				break;
 			case 19200:
-				bytesPerSecond = 8U;
+				baudRateCode = 8U;
 				break;
 			case 38400:
-				bytesPerSecond = 9U;
+				baudRateCode = 9U;
 				break;
 			case 57600:
-				bytesPerSecond = 10U;
+				baudRateCode = 10U;
 				break;
 			case 115200:
-				bytesPerSecond = 11U;
+				baudRateCode = 11U;
 				break;
 			case 256000:
-				bytesPerSecond = 12U;
+				baudRateCode = 12U;
 				break;
 			case 14400:
-				bytesPerSecond = 13U;
+				baudRateCode = 13U;
 				break;
 			case 28800:
-				bytesPerSecond = 14U;
+				baudRateCode = 14U;
 				break;
 			case 76800:
-				bytesPerSecond = 15U;
+				baudRateCode = 15U;
 				break;
 			case 128000:
-				bytesPerSecond = 16U;
+				baudRateCode = 16U;
 				break;
 			case 230400:
-				bytesPerSecond = 17U;
+				baudRateCode = 17U;
 				break;
 			default:
-				bytesPerSecond = 7U;
+				baudRateCode = 7U;
 				break;
 			}
 			uint parityCode = 0U;
@@ -507,7 +506,7 @@ namespace JALREREN.Electron.Wrapper.Manager
 			return this.WriteMultipleRegisters(248, 0, new ushort[]
 			{
 				(ushort)slaveId,
-				(ushort)bytesPerSecond,
+				(ushort)baudRateCode,
 				8,
 				(ushort)parityCode,
 				(ushort)stopBits,
@@ -548,12 +547,12 @@ namespace JALREREN.Electron.Wrapper.Manager
 			else if (this.ConnectionData is ConnectionUWPBridgeRTU)
 			{
 				ConnectionUWPBridgeRTU connectionUWPBridgeRTU = this.ConnectionData as ConnectionUWPBridgeRTU;
-				JALREREN.Electron.Wrapper.Database.Device device2 = new JALREREN.Electron.Wrapper.Database.Device();
-				if (device2.GetDevice(switchTo.InstanceId))
+				JALREREN.Electron.Wrapper.Database.Device device = new JALREREN.Electron.Wrapper.Database.Device();
+				if (device.GetDevice(switchTo.InstanceId))
 				{
 					// Because of short-circuit evaluation, the serial parameters are written only
 					// after SwitchToNewDevice returns OK.
-					if (connectionUWPBridgeRTU.SwitchToNewDevice(device2.Port, device2.Speed, device2.Address, device2.Address, device2.Parity, device2.StopBits.GetValueOrDefault(), device2.Timeout) != CreateConnectionState.OK || !this.ModbusWriteUwpRtuParameters(device2.Address, device2.Speed, device2.Parity, device2.StopBits.GetValueOrDefault(), device2.Timeout, device2.Port))
+					if (connectionUWPBridgeRTU.SwitchToNewDevice(device.Port, device.Speed, device.Address, device.Address, device.Parity, device.StopBits.GetValueOrDefault(), device.Timeout) != CreateConnectionState.OK || !this.ModbusWriteUwpRtuParameters(device.Address, device.Speed, device.Parity, device.StopBits.GetValueOrDefault(), device.Timeout, device.Port))
 					{
 						result.SetError(QueryCallback.CodeEnum.Error, "Error on switch connection");
 					}
@@ -565,11 +564,11 @@ namespace JALREREN.Electron.Wrapper.Manager
 			}
 			else if (this.ConnectionData is ConnectionTCP)
 			{
-				JALREREN.Electron.Wrapper.Database.Device device3 = new JALREREN.Electron.Wrapper.Database.Device();
-				if (device3.GetDevice(switchTo.InstanceId))
+				JALREREN.Electron.Wrapper.Database.Device device = new JALREREN.Electron.Wrapper.Database.Device();
+				if (device.GetDevice(switchTo.InstanceId))
 				{
 					int foundCount = 0;
-					if (!this.CreateConnection(device3.Port, device3.Speed, 0, null, 8, device3.StopBits.GetValueOrDefault(), device3.Address, device3.Address, device3.Timeout, ref foundCount))
+					if (!this.CreateConnection(device.Port, device.Speed, 0, null, 8, device.StopBits.GetValueOrDefault(), device.Address, device.Address, device.Timeout, ref foundCount))
 					{
 						result.SetError(QueryCallback.CodeEnum.Error, "Error on switch connection");
 					}
@@ -590,11 +589,11 @@ namespace JALREREN.Electron.Wrapper.Manager
 				}
 				else
 				{
-					JALREREN.Electron.Wrapper.Database.Device device4 = new JALREREN.Electron.Wrapper.Database.Device();
-					if (device4.GetDevice(switchTo.InstanceId))
+					JALREREN.Electron.Wrapper.Database.Device device = new JALREREN.Electron.Wrapper.Database.Device();
+					if (device.GetDevice(switchTo.InstanceId))
 					{
 						// The stored address is narrowed to a byte, so values above 255 wrap.
-						connectionRTU.CurrentAddress = (byte)device4.Address;
+						connectionRTU.CurrentAddress = (byte)device.Address;
 					}
 				}
 			}
