@@ -193,7 +193,7 @@ namespace JALREREN.Electron.Wrapper.CustomModbusFunctions
     /// </summary>
     public class Fx14Response : Modbus.IModbusMessage
     {
-        private const byte ReadHoldingRegistersFunctionCode = 20;
+        private const byte ReadFileRecordFunctionCode = 20;
 
         /// <summary>
         /// Data as read from slave.
@@ -245,7 +245,7 @@ namespace JALREREN.Electron.Wrapper.CustomModbusFunctions
         /// <summary>
         /// The setter discards its value, so assigning FunctionCode in Initialize has no effect.
         /// </summary>
-        public byte FunctionCode { get { return ReadHoldingRegistersFunctionCode; } set { } }
+        public byte FunctionCode { get { return ReadFileRecordFunctionCode; } set { } }
 
         /// <summary>
         /// Equal to unit identifier for a Modbus serial line devices (that's the part that

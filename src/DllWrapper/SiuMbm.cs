@@ -438,9 +438,7 @@ namespace JALREREN.Electron.Wrapper.DllWrapper
         /// </summary>
         private void OnTimedEvent(object sender, ElapsedEventArgs e)
         {
-            bool newFrames;
-
-            newFrames = false;
+            bool newFrames = false;
 
             int ret = Num_MBus_Wireless_Device(ref newFrames);
 
@@ -480,7 +478,7 @@ namespace JALREREN.Electron.Wrapper.DllWrapper
                             found = true,
                             currentAddress = status.LLA_Address,
                             messageType = status.Message_Type,
-                            manufacturer = manuName.ToString(),
+                            manufacturer = manuName,
                             version = status.LLA_Version,
                             deviceType = status.LLA_DeviceType,
                             RSSI = status.RSSI.ToString(),

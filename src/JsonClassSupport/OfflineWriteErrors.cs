@@ -61,9 +61,9 @@ namespace JALREREN.Electron.Wrapper.JsonClassSupport
             return a.value == b.value && a.address == b.address && a.deviceAddress == b.deviceAddress;
         }
 
-        public static bool operator !=(OfflineWriteErrors obj1, OfflineWriteErrors obj2)
+        public static bool operator !=(OfflineWriteErrors a, OfflineWriteErrors b)
         {
-            return !(obj1 == obj2);
+            return !(a == b);
         }
     }
 }

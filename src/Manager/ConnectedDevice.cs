@@ -46,14 +46,14 @@ namespace JALREREN.Electron.Wrapper.Manager
             {
                 return false;
             }
-            ConnectedDevice _obj = obj as ConnectedDevice;
+            ConnectedDevice other = obj as ConnectedDevice;
             // The overloaded == treats two nulls as equal through ReferenceEquals, so this catches
             // a failed cast.
-            if(_obj == (ConnectedDevice)null)
+            if(other == (ConnectedDevice)null)
             {
                 return false;
             }
-            return Address == _obj.Address && DeviceID == _obj.DeviceID && string.Equals(IpAddress, _obj.IpAddress);
+            return Address == other.Address && DeviceID == other.DeviceID && string.Equals(IpAddress, other.IpAddress);
         }
 
         // Equals ==
@@ -73,9 +73,9 @@ namespace JALREREN.Electron.Wrapper.Manager
                 a.IpAddress == b.IpAddress;
         }
 
-        public static bool operator !=(ConnectedDevice obj1, ConnectedDevice obj2)
+        public static bool operator !=(ConnectedDevice a, ConnectedDevice b)
         {
-            return !(obj1 == obj2);
+            return !(a == b);
         }
     }
 }

@@ -92,29 +92,29 @@ namespace JALREREN.Electron.Wrapper.Manager
         public string GetDevicesJSON(bool onlyLora)
         {
             List<JALREREN.Electron.Wrapper.JsonClassSupport.ConnectedDevice> listConDevices = new List<JALREREN.Electron.Wrapper.JsonClassSupport.ConnectedDevice>();
-            foreach (ConnectedDevice conns in ConnectedDevices)
+            foreach (ConnectedDevice connectedDevice in ConnectedDevices)
             {
                 // Output InstanceIds stay unique. A positive DatabaseId is used as is, otherwise
                 // the running counter is used. On a clash, the counter is raised until it finds a
                 // free value. Example: two devices without DatabaseId get 1 and 2. The counter is
                 // a field, so it keeps growing across calls.
-                int targetId = conns.DatabaseId > 0 ? conns.DatabaseId : instanceOnlineIdCounter;
+                int targetId = connectedDevice.DatabaseId > 0 ? connectedDevice.DatabaseId : instanceOnlineIdCounter;
                 while (listConDevices.Where(x => x.InstanceId == targetId).ToList().Count > 0)
                 {
                     instanceOnlineIdCounter += 1;
                     targetId = instanceOnlineIdCounter;
                 }
 
-                int deviceAddress = conns.Address;
+                int deviceAddress = connectedDevice.Address;
                 // Modbus unicast addresses end at 247. Above that, the address stored in the
                 // database is shown instead, when the device has a DatabaseId and the lookup
                 // succeeds.
                 if (deviceAddress > 247)                
                 {
-                    if (conns.DatabaseId > 0)
+                    if (connectedDevice.DatabaseId > 0)
                     {
                         JALREREN.Electron.Wrapper.Database.Device dbDevice = new JALREREN.Electron.Wrapper.Database.Device();
-                        if (dbDevice.GetDevice(conns.DatabaseId))
+                        if (dbDevice.GetDevice(connectedDevice.DatabaseId))
                         {
                             deviceAddress = dbDevice.Address;
                         }
@@ -124,12 +124,12 @@ namespace JALREREN.Electron.Wrapper.Manager
                 // Both the raw Address and the resolved deviceAddress are sent.
                 listConDevices.Add(new JALREREN.Electron.Wrapper.JsonClassSupport.ConnectedDevice(
                         targetId,
-                        conns.Address,
+                        connectedDevice.Address,
                         deviceAddress,
-                        conns.IpAddress,
-                        conns.DeviceID,
-                        conns.FirmwareVersion,
-                        conns.FirmwareRevision
+                        connectedDevice.IpAddress,
+                        connectedDevice.DeviceID,
+                        connectedDevice.FirmwareVersion,
+                        connectedDevice.FirmwareRevision
                     )
                 );
             }
@@ -153,7 +153,7 @@ namespace JALREREN.Electron.Wrapper.Manager
             // -1 is kept when the template is missing, a register is not defined, or the read
             // fails.
             int fwVersion = -1; 
-            int fwRevisione = -1; 
+            int fwRevision = -1; 
             if (jsonDevice.DicAvailableDevices.ContainsKey(deviceCode))
             {
                 Device deviceTemplate = jsonDevice.DicAvailableDevices[deviceCode];                
@@ -177,7 +177,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                         KeyValuePair<bool, ushort[]> rspFwRevision = Modbus.GetInstance().ReadHoldingRegisters(deviceAddress, (ushort)Convert.ToInt32(deviceTemplate.firmware.revision, 16), 1, Constants.Endianness.ENDIANNESS_DONTCARE);
                         if (rspFwRevision.Key)
                         {
-                            fwRevisione = rspFwRevision.Value[0];
+                            fwRevision = rspFwRevision.Value[0];
                         }
                     }
                 }
@@ -188,7 +188,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                 // Contains goes through the overridden Equals (address, type ID, IP). A device
                 // that is already listed is not added again and keeps its earlier firmware values.
                 // True is still returned for it.
-                ConnectedDevice device = new ConnectedDevice(deviceAddress, null, deviceCode, fwVersion, fwRevisione);  
+                ConnectedDevice device = new ConnectedDevice(deviceAddress, null, deviceCode, fwVersion, fwRevision);  
                 if (!ConnectedDevices.Contains(device))
                 {
                     ConnectedDevices.Add(device);
@@ -215,11 +215,11 @@ namespace JALREREN.Electron.Wrapper.Manager
             }
 
             //Update connection data
-            ModbusConnection.ConnectionBase conntectionData = Modbus.GetInstance().ConnectionData;
-            if (conntectionData != null)
+            ModbusConnection.ConnectionBase connectionData = Modbus.GetInstance().ConnectionData;
+            if (connectionData != null)
             {
-                conntectionData.MinModbusAddress = current_MinModbusAddress;
-                conntectionData.MaxModbusAddress = current_MaxModbusAddress;
+                connectionData.MinModbusAddress = current_MinModbusAddress;
+                connectionData.MaxModbusAddress = current_MaxModbusAddress;
             }
         }        
 

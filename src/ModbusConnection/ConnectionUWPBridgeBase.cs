@@ -223,9 +223,9 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
         {
             //Generate server-client SSH keys for authentication
             AuthenticationKeys = KeyGenerator.GenerateEd25519Key();
-            byte[] bytesEncrypted = Encoding.UTF8.GetBytes(AuthenticationKeys.PublicKey);
+            byte[] publicKeyBytes = Encoding.UTF8.GetBytes(AuthenticationKeys.PublicKey);
 
-            var postParameters = new Tuple<string, string, uint>(UwpPassword, Convert.ToBase64String(bytesEncrypted), UwpTunnelPort);
+            var postParameters = new Tuple<string, string, uint>(UwpPassword, Convert.ToBase64String(publicKeyBytes), UwpTunnelPort);
             string parameters = "?data=" + Uri.EscapeDataString(CreateGetParameters(postParameters, true));
             string targetGetUrl = string.Format(BASE_ENDPOINT, UwpIpAddress, "start", parameters);
             string response = GetResponse(targetGetUrl);

@@ -179,7 +179,7 @@ namespace JALREREN.Electron.Wrapper.ModbusConnection
             }
         }
 
-        private System.IO.Ports.Parity SetParity()
+        private System.IO.Ports.Parity GetParity()
         {
             if (Parity == "E")
             {

@@ -151,7 +151,7 @@ namespace JALREREN.Electron.Wrapper.YModem
             bool first = false;
 
             byte[] fileData = File.ReadAllBytes(filename);
-            int chunkSize = fileData.Count();
+            int remainingBytes = fileData.Count();
 
             int sentBytes = 0;
             int totalBytes = fileData.Count();
@@ -164,7 +164,7 @@ namespace JALREREN.Electron.Wrapper.YModem
             if (wait)
             {
                 Console.WriteLine("Waiting for receiver ping ...");
-                reply = ReadSequenceOfC(10000);
+                reply = ReadSequenceOfC(ReadTimeouts.TenSeconds);
                 if (reply != ControlSignals.Letter_C)
                 {
                     return Result.WaitError;
@@ -187,7 +187,7 @@ namespace JALREREN.Electron.Wrapper.YModem
             }
             
 
-            while (chunkSize > 0)
+            while (remainingBytes > 0)
             {
                 Console.WriteLine("Sending DATA {0}", "Sending firmware: " + sentBytes + " / " + totalBytes);
                 int payloadLen = 0;
@@ -206,7 +206,7 @@ namespace JALREREN.Electron.Wrapper.YModem
                     return Result.SendError;
                 }
 
-                reply = ReadByteExcluding(ControlSignals.Letter_C, 60000);
+                reply = ReadByteExcluding(ControlSignals.Letter_C, ReadTimeouts.OneMinute);
 
                 char readableReply;
                 bool chunkAccepted = false;
@@ -223,7 +223,7 @@ namespace JALREREN.Electron.Wrapper.YModem
                 if (chunkAccepted)
                 {
                     transferChunk.Block++;
-                    chunkSize -= payloadLen;
+                    remainingBytes -= payloadLen;
                     sentBytes += payloadLen;
                     first = false;
                     failedTries = 0;
@@ -252,7 +252,7 @@ namespace JALREREN.Electron.Wrapper.YModem
                         return Result.SendError;
                     }
 
-                    reply = ReadByte(ControlSignals.ACK, 1000); // Read single ACK
+                    reply = ReadByte(ControlSignals.ACK, ReadTimeouts.OneSecond); // Read single ACK
 
                     if (reply == ControlSignals.ACK)
                     {
@@ -268,7 +268,7 @@ namespace JALREREN.Electron.Wrapper.YModem
 
 
                 // The receiver asks for the next file header with 'C' before it takes the null block.
-                ReadByte(ControlSignals.Letter_C, 10000);
+                ReadByte(ControlSignals.Letter_C, ReadTimeouts.TenSeconds);
                 Console.WriteLine("Sending Null Block Payload");
                 transferChunk.PayloadFromNullBlock();
                 transferChunk.PrintChunk();
@@ -278,7 +278,7 @@ namespace JALREREN.Electron.Wrapper.YModem
                     return Result.SendError;
                 }
 
-                reply = ReadByte(ControlSignals.ACK, 1000); // Read single ACK
+                reply = ReadByte(ControlSignals.ACK, ReadTimeouts.OneSecond); // Read single ACK
 
                 if (reply != ControlSignals.ACK)
                 {
