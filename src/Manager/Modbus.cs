@@ -75,11 +75,11 @@ namespace JALREREN.Electron.Wrapper.Manager
                             FoundedDevices = this.FoundDevice,
                             Port = tcpConnectionParams.ipPort
                         };
-                        TCPAddressLooper ipConfig = new TCPAddressLooper(tcpConnectionParams.port, tcpConnectionParams.portTo, tcpConnectionParams.min_address, tcpConnectionParams.max_address);
-                        ipConfig.GetNext();
-                        modbusConnectStatus.Address = ipConfig.AddressMin;
-                        modbusConnectStatus.MaxIpAddress = ipConfig.IpMax.ToString();
-                        modbusConnectStatus.MinIpAddress = ipConfig.IpMin.ToString();
+                        TCPAddressLooper tcpAddressLooper = new TCPAddressLooper(tcpConnectionParams.port, tcpConnectionParams.portTo, tcpConnectionParams.min_address, tcpConnectionParams.max_address);
+                        tcpAddressLooper.GetNext();
+                        modbusConnectStatus.Address = tcpAddressLooper.AddressMin;
+                        modbusConnectStatus.MaxIpAddress = tcpAddressLooper.IpMax.ToString();
+                        modbusConnectStatus.MinIpAddress = tcpAddressLooper.IpMin.ToString();
                         result.Success = JsonConvert.SerializeObject(modbusConnectStatus);
                         // The payload is read again before each report, because another caller may
                         // replace it while the scan is running. It is invoked through dynamic, so
@@ -91,7 +91,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                         // The loop runs until the looper returns a null or empty address. Each
                         // pass checks abort first, then done, then probes the current address and
                         // calls GetNext at the end of the pass.
-                        while (!string.IsNullOrEmpty(ipConfig.GetLoopingIpAddress()))
+                        while (!string.IsNullOrEmpty(tcpAddressLooper.GetLoopingIpAddress()))
                         {
                             // On abort, the scan returns at once with no final Completed report
                             // and no database write. The flag is cleared so that the next scan can
@@ -121,14 +121,14 @@ namespace JALREREN.Electron.Wrapper.Manager
                                 {
                                     connectionParams.max_address = tcpConnectionParams.address;
                                 }
-                                if (this.CreateConnection(ipConfig.GetLoopingIpAddress(), tcpConnectionParams.ipPort, 0, null, 8, connectionParams.stop_bits, connectionParams.min_address, connectionParams.max_address, connectionParams.timeout, ref foundDevices))
+                                if (this.CreateConnection(tcpAddressLooper.GetLoopingIpAddress(), tcpConnectionParams.ipPort, 0, null, 8, connectionParams.stop_bits, connectionParams.min_address, connectionParams.max_address, connectionParams.timeout, ref foundDevices))
                                 {
                                     this.WaitForResource();
                                     if (connectionParams.isTcpBridgeEnabled)
                                     {
                                         try
                                         {
-                                            this.FoundModbusDevice(ipConfig.CurrentAddress.GetValueOrDefault(), 0xb, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, ipConfig.GetLoopingIpAddress(), false);
+                                            this.FoundModbusDevice(tcpAddressLooper.CurrentAddress.GetValueOrDefault(), 0xb, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, tcpAddressLooper.GetLoopingIpAddress(), false);
                                             // foundDevices only grows when FoundModbusDevice
                                             // records a device, so comparing it with the count
                                             // stored before the call tells whether this address
@@ -139,8 +139,8 @@ namespace JALREREN.Electron.Wrapper.Manager
                                                 {
                                                     DeviceTypeID = DeviceTypeIDEnum.Bridged_UWP_Device,
                                                     BridgeID = null,
-                                                    Address = ipConfig.CurrentAddress.GetValueOrDefault(),
-                                                    Port = ipConfig.GetLoopingIpAddress(),
+                                                    Address = tcpAddressLooper.CurrentAddress.GetValueOrDefault(),
+                                                    Port = tcpAddressLooper.GetLoopingIpAddress(),
                                                     Speed = connectionParams.ipPort,
                                                     Parity = null,
                                                     StopBits = null,
@@ -163,7 +163,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                     {
                                         try
                                         {
-                                            this.FoundModbusDevice(tcpConnectionParams.address, 0xb, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, ipConfig.GetLoopingIpAddress(), false);
+                                            this.FoundModbusDevice(tcpConnectionParams.address, 0xb, 1, Constants.Endianness.ENDIANNESS_DONTCARE, ref foundDevices, true, tcpAddressLooper.GetLoopingIpAddress(), false);
                                             if (this.FoundDevice < foundDevices)
                                             {
                                                 tcpDevices.Add(new JALREREN.Electron.Wrapper.Database.Device()
@@ -171,7 +171,7 @@ namespace JALREREN.Electron.Wrapper.Manager
                                                     DeviceTypeID = DeviceTypeIDEnum.Generic_Meter,
                                                     BridgeID = null,
                                                     Address = 1,
-                                                    Port = ipConfig.GetLoopingIpAddress(),
+                                                    Port = tcpAddressLooper.GetLoopingIpAddress(),
                                                     Speed = connectionParams.ipPort,
                                                     Parity = null,
                                                     StopBits = null,
@@ -187,12 +187,12 @@ namespace JALREREN.Electron.Wrapper.Manager
                                     }
                                 }
                                 this.FoundDevice = foundDevices;
-                                modbusConnectStatus.CurrentIpAddress = ipConfig.GetLoopingIpAddress();
-                                modbusConnectStatus.Address = ipConfig.GetLoopingAddress();
+                                modbusConnectStatus.CurrentIpAddress = tcpAddressLooper.GetLoopingIpAddress();
+                                modbusConnectStatus.Address = tcpAddressLooper.GetLoopingAddress();
                                 modbusConnectStatus.FoundedDevices = this.FoundDevice;
                                 // LoopProgress is cast to int, so any fraction is dropped before
                                 // it is reported.
-                                modbusConnectStatus.Progress = (int)ipConfig.LoopProgress();
+                                modbusConnectStatus.Progress = (int)tcpAddressLooper.LoopProgress();
                                 modbusConnectStatus.Status = (this.AbortModbusConnect ? ModbusConnectStatusEnum.ScanAborted : ModbusConnectStatusEnum.Scanning);
                                 result.Success = JsonConvert.SerializeObject(modbusConnectStatus);
                                 callback = this.ModbusConnectPayload;
@@ -202,10 +202,10 @@ namespace JALREREN.Electron.Wrapper.Manager
                                 // spaced out. For a given range, the scan takes at least this long
                                 // per host.
                                 Thread.Sleep(100);
-                                ipConfig.GetNext();
+                                tcpAddressLooper.GetNext();
                             }
                         }
-                        modbusConnectStatus.Progress = (int)ipConfig.LoopProgress();
+                        modbusConnectStatus.Progress = (int)tcpAddressLooper.LoopProgress();
                         modbusConnectStatus.Status = (this.AbortModbusConnect ? ModbusConnectStatusEnum.ScanAborted : ModbusConnectStatusEnum.ScanCompleted);
                         result.Success = JsonConvert.SerializeObject(modbusConnectStatus);
                         // Only a scan that found at least one device replaces the temporary
